@@ -185,9 +185,9 @@ public static class CustomActionPopulator
 
         database.InsertRow("CustomAction", [safeName, type, binaryName, target]);
 
-        InsertSequenceEntry(database, action, safeName);
+        var seq = InsertSequenceEntry(database, action, safeName);
 
-        log?.Invoke($"  CustomAction: '{action.Name}' ({label}, {action.Execution}, seq {GetSequenceNumber(action)})");
+        log?.Invoke($"  CustomAction: '{action.Name}' ({label}, {action.Execution}, seq {seq})");
     }
 
     private static void PopulateExeFileAction(MsiDatabase database, CustomAction action, string safeName, Action<string>? log)
@@ -203,9 +203,9 @@ public static class CustomActionPopulator
 
         database.InsertRow("CustomAction", [safeName, type, binaryName, target]);
 
-        InsertSequenceEntry(database, action, safeName);
+        var seq = InsertSequenceEntry(database, action, safeName);
 
-        log?.Invoke($"  CustomAction: '{action.Name}' (ExeFile, {action.Execution}, seq {GetSequenceNumber(action)})");
+        log?.Invoke($"  CustomAction: '{action.Name}' (ExeFile, {action.Execution}, seq {seq})");
     }
 
     private static void PopulateDllAction(MsiDatabase database, CustomAction action, string safeName, Action<string>? log)
@@ -220,9 +220,9 @@ public static class CustomActionPopulator
 
         database.InsertRow("CustomAction", [safeName, type, binaryName, action.Target]);
 
-        InsertSequenceEntry(database, action, safeName);
+        var seq = InsertSequenceEntry(database, action, safeName);
 
-        log?.Invoke($"  CustomAction: '{action.Name}' (DllFunction, {action.Execution}, seq {GetSequenceNumber(action)})");
+        log?.Invoke($"  CustomAction: '{action.Name}' (DllFunction, {action.Execution}, seq {seq})");
     }
 
     private static void PopulateManagedCodeAction(MsiDatabase database, CustomAction action, string safeName, BuildConfig? config, Action<string>? log)
@@ -274,9 +274,9 @@ public static class CustomActionPopulator
 
             database.InsertRow("CustomAction", [safeName, type, binaryName, action.Target]);
 
-            InsertSequenceEntry(database, action, safeName);
+            var seq = InsertSequenceEntry(database, action, safeName);
 
-            log?.Invoke($"  CustomAction: '{action.Name}' (ManagedCode/DTF, {action.Execution}, seq {GetSequenceNumber(action)})");
+            log?.Invoke($"  CustomAction: '{action.Name}' (ManagedCode/DTF, {action.Execution}, seq {seq})");
         }
         finally
         {
@@ -325,7 +325,7 @@ public static class CustomActionPopulator
 
         database.InsertRow("CustomAction", [safeName, type, action.Source, action.Target]);
 
-        InsertSequenceEntry(database, action, safeName);
+        var seq = InsertSequenceEntry(database, action, safeName);
         // The type is read back from baseType for the log only. Any other value is shown as
         // Unknown.
         string typeStr = baseType switch
@@ -335,7 +335,7 @@ public static class CustomActionPopulator
             _ => "Unknown"
         };
 
-        log?.Invoke($"  CustomAction: '{action.Name}' ({typeStr}, {action.Execution}, seq {GetSequenceNumber(action)})");
+        log?.Invoke($"  CustomAction: '{action.Name}' ({typeStr}, {action.Execution}, seq {seq})");
     }
 
     private static bool ValidateAction(CustomAction action, Action<string>? log)
@@ -564,9 +564,10 @@ public static class CustomActionPopulator
     }
 
     /// <summary>
-    /// Insert an InstallExecuteSequence row and increment the running offset.
+    /// Insert an InstallExecuteSequence row and increment the running offset; returns the row's
+    /// sequence number.
     /// </summary>
-    private static void InsertSequenceEntry(MsiDatabase database, CustomAction action, string safeName)
+    private static int InsertSequenceEntry(MsiDatabase database, CustomAction action, string safeName)
     {
         var seqNum = GetSequenceNumber(action);
         var condition = GetCondition(action);
@@ -584,6 +585,7 @@ public static class CustomActionPopulator
         // The offset is raised even when Sequence was set explicitly, so one explicit action still
         // shifts every later timing-based action by one.
         _sequenceOffset++;
+        return seqNum;
     }
 
     /// <summary>

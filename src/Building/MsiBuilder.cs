@@ -944,7 +944,7 @@ namespace InstallerStudio.Core.Building
                 RegistryValueType.QWord => "#x" + entry.Value,
                 RegistryValueType.ExpandString => "#%" + entry.Value,
                 RegistryValueType.MultiString => "[~]" + entry.Value,
-                RegistryValueType.Binary => "#" + entry.Value,
+                RegistryValueType.Binary => "#x" + entry.Value,
                 _ => entry.Value,
             };
         }

@@ -60,7 +60,7 @@ namespace InstallerStudio.Core.Database
         /// <summary>
         /// Creates a table with the given columns using SQL CREATE TABLE.
         /// </summary>
-        public void CreateTable(string tableName, string createSql, string[] columns)
+        public void CreateTable(string tableName, string createSql, params string[] columns)
         {
             // The lookup uses the dictionary's default ordinal, case-sensitive comparison, so
             // names differing only in case count as different tables.

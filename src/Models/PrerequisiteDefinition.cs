@@ -1,6 +1,38 @@
 namespace InstallerStudio.Core.Models;
 
 /// <summary>
+/// One prerequisite the bootstrapper checks for and installs before the MSI.
+/// </summary>
+public class PrerequisiteDefinition
+{
+    public Guid Id { get; set; } = Guid.NewGuid();
+    public string DisplayName { get; set; } = string.Empty;
+    public PrerequisiteType Type { get; set; }
+    public PrerequisiteArch Architecture { get; set; } = PrerequisiteArch.Any;
+    public string Version { get; set; } = string.Empty;
+    public bool IsRequired { get; set; } = true;
+    /// <summary>
+    /// Position in the install order; each prerequisite of a project needs its own.
+    /// </summary>
+    public int InstallOrder { get; set; }
+    public PrerequisiteFailureAction OnFailure { get; set; } = PrerequisiteFailureAction.AbortInstallation;
+    public bool IsFromCatalog { get; set; }
+    public PrerequisiteDetection Detection { get; set; } = new();
+    public PrerequisiteRemediation Remediation { get; set; } = new();
+    public string Notes { get; set; } = string.Empty;
+}
+
+/// <summary>
+/// Processor architecture a prerequisite is for.
+/// </summary>
+public enum PrerequisiteArch
+{
+    Any,
+    X86,
+    X64
+}
+
+/// <summary>
 /// Rules for deciding whether a prerequisite is already present; every field is optional, and each
 /// catalog entry fills only the registry fields it needs.
 /// </summary>
