@@ -77,7 +77,7 @@ public class CoreTests
         Assert.Equal("App.exe", MsiFileNameGenerator.GenerateMsiFileName("App.exe"));
         Assert.Equal("LONGAP~1.DLL|LongApplicationName.dll", MsiFileNameGenerator.GenerateMsiFileName("LongApplicationName.dll"));
         Assert.Equal("APP~2.CON|app.config", MsiFileNameGenerator.GenerateMsiFileName("app.config", 2));
-        Assert.Equal("MYAPP~1.EXE|My-App 2.exe", MsiFileNameGenerator.GenerateMsiFileName("My-App 2.exe"));
+        Assert.Equal("MYAPP2~1.EXE|My-App 2.exe", MsiFileNameGenerator.GenerateMsiFileName("My-App 2.exe"));
     }
 
     [Fact]
