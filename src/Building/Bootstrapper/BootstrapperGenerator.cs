@@ -15,7 +15,7 @@ public class BootstrapperGenerator
     /// <summary>
     /// File name of the setup runner, looked for beside this library's assembly.
     /// </summary>
-    public const string RunnerFileName = "SetupRunner.exe";
+    private const string RunnerFileName = "SetupRunner.exe";
 
     private static readonly JsonSerializerOptions ManifestOptions = new()
     {
