@@ -102,6 +102,19 @@ static gchar *utf8(const WCHAR *s)
     return s ? g_utf16_to_utf8((const gunichar2 *)s, -1, NULL, NULL, NULL) : NULL;
 }
 
+/* Text stored in the package: the library sets no code page, so the package keeps libmsi's
+ * Windows-1252, and each character that code page cannot hold becomes '?', as a conversion
+ * to a code page does on Windows. */
+static gchar *text(const WCHAR *s)
+{
+    gchar *u = utf8(s);
+    gchar *cp = u ? g_convert_with_fallback(u, -1, "WINDOWS-1252", "UTF-8", "?", NULL, NULL, NULL) : NULL;
+    gchar *t = cp ? g_convert(cp, -1, "UTF-8", "WINDOWS-1252", NULL, NULL, NULL) : NULL;
+    g_free(u);
+    g_free(cp);
+    return t;
+}
+
 uint32_t MsiOpenDatabaseW(const WCHAR *path, intptr_t persist, MSIHANDLE *database)
 {
     /* The predefined szPersist modes: 0 read-only, 1 transacted, 2 direct, 3 create,
@@ -137,7 +150,7 @@ uint32_t MsiDatabaseOpenViewW(MSIHANDLE database, const WCHAR *query, MSIHANDLE 
     if (!query)
         return ERROR_INVALID_PARAMETER;
 
-    gchar *sql = utf8(query);
+    gchar *sql = text(query);
     GError *error = NULL;
     LibmsiQuery *q = libmsi_query_new(db, sql, &error);
     g_free(sql);
@@ -159,7 +172,7 @@ uint32_t MsiRecordSetStringW(MSIHANDLE record, uint32_t field, const WCHAR *valu
     LibmsiRecord *rec = get_handle(record, KIND_RECORD);
     if (!rec)
         return ERROR_INVALID_HANDLE;
-    gchar *v = utf8(value);
+    gchar *v = text(value);
     gboolean ok = libmsi_record_set_string(rec, field, v);
     g_free(v);
     return ok ? ERROR_SUCCESS : ERROR_INVALID_PARAMETER;
@@ -273,7 +286,7 @@ uint32_t MsiSummaryInfoSetPropertyW(MSIHANDLE summary, uint32_t property, uint32
     } else if (type == VT_LPSTR) {
         if (!svalue)
             return ERROR_INVALID_PARAMETER;
-        gchar *v = utf8(svalue);
+        gchar *v = text(svalue);
         ok = libmsi_summary_info_set_string(si, property, v, &error);
         g_free(v);
     } else {

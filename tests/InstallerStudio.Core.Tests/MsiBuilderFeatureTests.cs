@@ -175,6 +175,8 @@ public class MsiBuilderFeatureTests
         using var dir = new TempDir();
         var config = dir.Config();
         config.UpgradeCode = "{11111111-2222-3333-4444-555555555555}";
+        // Text outside the package's code page (Windows-1252) is stored with '?' in its place.
+        (config.Manufacturer, config.ProductName) = ("Café ✓ Co", "Пример App");
 
         new MsiBuilder().Log(config);
 
@@ -186,7 +188,10 @@ public class MsiBuilderFeatureTests
         Assert.Equal(68, Tools.Rows(msi, "Error").Count);
         Assert.Contains(Tools.Rows(msi, "_Validation"), r => r[0] == "File" && r[1] == "Sequence");
         Assert.Equal(config.UpgradeCode, Tools.Row(msi, "Property", "UpgradeCode")[1]);
+        Assert.Equal("Café ? Co", Tools.Row(msi, "Property", "Manufacturer")[1]);
+        Assert.Equal("?????? App", Tools.Row(msi, "Property", "ProductName")[1]);
         var summary = Tools.Run("msiinfo", "suminfo", msi);
+        Assert.Contains("Title: ?????? App Installer", summary);
         Assert.Contains("Template: x64;1033", summary);
         Assert.Contains("Source: 2 ", summary);
         Assert.Equal("1", Tools.Row(msi, "Property", "ALLUSERS")[1]);
