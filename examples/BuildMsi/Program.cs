@@ -21,17 +21,18 @@ if (state is not (LicenseState.Trial or LicenseState.Activated))
 }
 
 var options = new JsonSerializerOptions { Converters = { new JsonStringEnumConverter() } };
-var project = JsonSerializer.Deserialize<Project>(File.ReadAllText(args[0]), options)
-    ?? throw new InvalidDataException($"{args[0]} holds no project.");
-project.FilePath = args[0];
-
 try
 {
+    var project = JsonSerializer.Deserialize<Project>(File.ReadAllText(args[0]), options)
+        ?? throw new InvalidDataException($"{args[0]} holds no project.");
+    project.FilePath = args[0];
     new MsiBuilder().Build(BuildConfig.FromProject(project), Console.WriteLine);
     return 0;
 }
-catch (Exception)
+catch (Exception ex)
 {
-    // MsiBuilder has already logged the failure.
+    // A broken project file, or a check MsiBuilder makes before its log starts, is otherwise
+    // reported nowhere.
+    Console.Error.WriteLine(ex.Message);
     return 1;
 }

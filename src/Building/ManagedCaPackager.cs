@@ -120,8 +120,9 @@ public static class ManagedCaPackager
             log?.Invoke($"    Generated CustomAction.config: {tempConfig}");
 
             // Argument order is output DLL, SfxCA host, managed DLL, then the config; each path is
-            // quoted so spaces in folders survive.
-            var args = $"\"{tempCaDll}\" \"{sfxCaDllPath}\" \"{managedDllPath}\" \"{tempConfig}\"";
+            // quoted so spaces in folders survive. The paths of SfxCA.dll and the managed DLL are
+            // made full, since the tool runs in outputDir.
+            var args = $"\"{tempCaDll}\" \"{Path.GetFullPath(sfxCaDllPath)}\" \"{Path.GetFullPath(managedDllPath)}\" \"{tempConfig}\"";
             log?.Invoke($"    Running: MakeSfxCA {args}");
 
             var psi = new ProcessStartInfo

@@ -1,6 +1,4 @@
 using System;
-using System.Security.Cryptography;
-using System.Text;
 using InstallerStudio.Core.Models;
 using InstallerStudio.Core.Scanning;
 
@@ -19,13 +17,13 @@ namespace InstallerStudio.Core.Components
         }
 
         /// <summary>
-        /// The component's GUID is derived from the file's RelativePath, so a rebuild of the same
-        /// folder gives every file the component it had before.
+        /// The component's GUID is new for each build, as the ProductCode is: the earlier product
+        /// is removed whole before the new one installs, and no unrelated product shares it.
         /// </summary>
         public Component CreateComponent(FileEntry file, string directoryId)
         {
             var id = file.FileId.Length > 72 ? file.FileId[..72] : file.FileId;
-            var guid = new Guid(MD5.HashData(Encoding.UTF8.GetBytes(file.RelativePath)));
+            var guid = Guid.NewGuid();
 
             return new Component
             {

@@ -39,12 +39,12 @@ public class FileScanner
     private static bool ShouldExcludeFile(string filePath)
     {
         // Exclude .pdb debug symbols
-        var fileName = filePath.ToLowerInvariant();
+        var fileName = filePath.ToLowerInvariant().Replace(Path.DirectorySeparatorChar, '\\');
         if (fileName.EndsWith(".pdb")) return true;
         
         if (fileName.EndsWith(".xml")) return true;
 
-        // Exclude .vs and build directories
+        // Exclude .vs and build directories (separators were made '\' above on every platform)
         if (fileName.Contains("\\.vs\\")) return true;
         if (fileName.Contains("\\obj\\")) return true;
         if (fileName.Contains("\\ref\\")) return true;

@@ -22,11 +22,13 @@ public class BootstrapperTests
     };
 
     [Fact]
-    public void Generate_appends_the_msi_bundled_files_and_an_ordered_manifest_to_the_runner()
+    public void Generate_appends_the_msi_its_external_cabinet_bundled_files_and_an_ordered_manifest_to_the_runner()
     {
         using var dir = new TempDir();
         var config = Config(dir);
         dir.File("cache/first.exe", "bundled installer");
+        config.EmbedCab = false;
+        dir.File("out/data.cab", "external cabinet");
         var log = new List<string>();
 
         var result = new BootstrapperGenerator().Generate(config, log.Add);
@@ -36,7 +38,7 @@ public class BootstrapperTests
         Assert.Equal(new FileInfo(setup).Length, result.SetupExeSize);
         Assert.StartsWith("Stand-in for the setup runner", File.ReadAllText(setup));
         using var zip = ZipFile.OpenRead(setup);
-        Assert.Equal(["Boot.msi", "first.exe", "setup.json"], zip.Entries.Select(e => e.FullName).Order());
+        Assert.Equal(["Boot.msi", "data.cab", "first.exe", "setup.json"], zip.Entries.Select(e => e.FullName).Order());
         using var manifest = JsonDocument.Parse(zip.GetEntry("setup.json")!.Open());
         var root = manifest.RootElement;
         Assert.Equal(("Boot Setup", "Boot.msi", "/qb"), (root.GetProperty("title").GetString(), root.GetProperty("msi").GetString(), root.GetProperty("msiArguments").GetString()));

@@ -42,13 +42,14 @@ public class CoreTests
     }
 
     [Fact]
-    public void ScanDirectory_lists_files_with_relative_paths_and_leaves_out_symbols_and_xml()
+    public void ScanDirectory_lists_files_with_relative_paths_and_leaves_out_symbols_xml_and_obj()
     {
         using var dir = new TempDir();
         dir.File("a.exe", "12345");
         dir.File("sub/b.dll");
         dir.File("a.pdb");
         dir.File("sub/doc.XML");
+        dir.File("obj/Debug/cache.bin");
 
         var files = FileScanner.ScanDirectory(dir.Path).OrderBy(f => f.RelativePath).ToList();
 
@@ -138,19 +139,17 @@ public class CoreTests
     }
 
     [Fact]
-    public void Component_guid_follows_the_relative_path_so_rebuilds_keep_it()
+    public void Component_guid_is_new_for_each_build_of_the_same_file()
     {
         var file = new FileEntry { FileId = "bin_App.exe", RelativePath = "bin/App.exe" };
 
         var a = new ComponentManager(isX64: true).CreateComponent(file, "DIR_bin");
         var b = new ComponentManager(isX64: false).CreateComponent(new FileEntry { FileId = "x", RelativePath = "bin/App.exe" }, "DIR_bin");
-        var c = new ComponentManager(isX64: true).CreateComponent(new FileEntry { FileId = "y", RelativePath = "bin/Other.exe" }, "DIR_bin");
 
         Assert.Equal(("bin_App.exe", "DIR_bin", 256, "bin_App.exe"), (a.Id, a.DirectoryId, a.Attributes, a.KeyPath));
         Assert.Matches("^{[0-9A-F-]{36}}$", a.Guid);
-        Assert.Equal(a.Guid, b.Guid);
+        Assert.NotEqual(a.Guid, b.Guid);
         Assert.Equal(0, b.Attributes);
-        Assert.NotEqual(a.Guid, c.Guid);
     }
 
     [Fact]

@@ -80,9 +80,14 @@ public class ToolStandInTests
         using var dir = new TempDir();
         var config = dir.Config();
         config.MakeSfxCaPath = Path.Combine(AppContext.BaseDirectory, "MakeSfxCA");
-        config.CustomActions = [ManagedAction(dir.File("Actions.dll", "managed code"))];
+        dir.File("Actions.dll", "managed code");
+        // A relative Source is found from the build's working folder.
+        config.CustomActions = [ManagedAction("Actions.dll")];
 
-        new MsiBuilder().Log(config);
+        var workingFolder = Environment.CurrentDirectory;
+        Environment.CurrentDirectory = dir.Path;
+        try { new MsiBuilder().Log(config); }
+        finally { Environment.CurrentDirectory = workingFolder; }
 
         var msi = config.OutputMsiPath;
         Assert.Equal(["Managed", "3073", "CA_Managed", "Company.Actions.Run"], Tools.Row(msi, "CustomAction", "Managed"));

@@ -7,8 +7,9 @@ namespace InstallerStudio.Core.Building.Bootstrapper;
 
 /// <summary>
 /// Writes setup.exe beside the built MSI: the setup runner followed by a zip archive holding the
-/// MSI, a manifest (setup.json) of the title, MSI arguments and prerequisites in install order, and
-/// the installers of the bundled prerequisites. The runner reads that archive at install time.
+/// MSI (with data.cab when the cabinet is external), a manifest (setup.json) of the title, MSI
+/// arguments and prerequisites in install order, and the installers of the bundled prerequisites.
+/// The runner reads that archive at install time.
 /// </summary>
 public class BootstrapperGenerator
 {
@@ -74,6 +75,9 @@ public class BootstrapperGenerator
 
             using var archive = new ZipArchive(output, ZipArchiveMode.Create, leaveOpen: true);
             archive.CreateEntryFromFile(config.OutputMsiPath, msiFileName);
+            // An external cabinet is named by the MSI's Media row and must sit beside it.
+            if (!config.EmbedCab)
+                archive.CreateEntryFromFile(Path.Combine(Path.GetDirectoryName(config.OutputMsiPath) ?? "", "data.cab"), "data.cab");
             foreach (var p in prerequisites)
                 log?.Invoke($"  Prerequisite {p.InstallOrder}: {p.DisplayName} ({p.Remediation.Source})");
             foreach (var (fileName, path) in bundled)
