@@ -251,7 +251,10 @@ public class CabCompressor : IDisposable
         {
             var buffer = new byte[cb];
             Marshal.Copy(memory, buffer, 0, cb);
-            stream.Write(buffer, 0, cb);
+            // A failed write (a full disk, say) is returned to the library as -1, which then
+            // fails the call that CreateCab checks; an exception must not cross the native frame.
+            try { stream.Write(buffer, 0, cb); }
+            catch (IOException) { err = 1; return -1; }
             err = 0;
             return cb;
         }
@@ -263,7 +266,9 @@ public class CabCompressor : IDisposable
     {
         if (_openHandles.TryRemove(hf, out var stream))
         {
-            stream.Dispose();
+            // Disposing writes out what the stream still buffers, which can fail as a write can.
+            try { stream.Dispose(); }
+            catch (IOException) { err = 1; return -1; }
             err = 0;
             return 0;
         }
@@ -304,19 +309,28 @@ public class CabCompressor : IDisposable
         try
         {
             string temp = Path.GetTempFileName();
-            // The name is written as ANSI bytes followed by a terminating zero.
+            // The name is written as ANSI bytes followed by a terminating zero, converted as the
+            // callbacks' string parameters are, so the library hands back the same path.
             // Path.GetTempFileName also creates the empty file on disk.
-            byte[] nameBytes = System.Text.Encoding.Default.GetBytes(temp + "\0");
-            // The name is copied only when the bytes, including the terminator, fit in the
-            // library's buffer. Otherwise -1 is returned.
-            if (nameBytes.Length < cbTempName)
+            IntPtr ansi = Marshal.StringToHGlobalAnsi(temp);
+            try
             {
-                Marshal.Copy(nameBytes, 0, pszTempName, nameBytes.Length);
-                return 1;
+                int length = 0;
+                while (Marshal.ReadByte(ansi, length) != 0) length++;
+                byte[] nameBytes = new byte[length + 1];
+                Marshal.Copy(ansi, nameBytes, 0, nameBytes.Length);
+                // The name is copied only when the bytes, including the terminator, fit in the
+                // library's buffer. Otherwise 0 (FALSE) tells the library that no name was made.
+                if (nameBytes.Length < cbTempName)
+                {
+                    Marshal.Copy(nameBytes, 0, pszTempName, nameBytes.Length);
+                    return 1;
+                }
             }
+            finally { Marshal.FreeHGlobal(ansi); }
         }
         catch { }
-        return -1;
+        return 0;
     }
 
     private static int GetOpenInfo(string pszName, out ushort pdate, out ushort ptime,

@@ -32,10 +32,10 @@ public static class CustomActionPopulator
         if (actions == null || actions.Count == 0)
             return;
 
-        // The offset is static and lives for the whole process, so it is reset here to start each
-        // build at the timing defaults. Without this, a second Populate call would inherit numbers
-        // shifted by the first run. Concurrent builds share this field.
-        _sequenceOffset = 0;
+        // The offsets are static and live for the whole process, so they are reset here to start
+        // each build at the timing defaults. Without this, a second Populate call would inherit
+        // numbers shifted by the first run. Concurrent builds share this field.
+        _sequenceOffsets.Clear();
 
         var populated = 0;
 
@@ -78,7 +78,8 @@ public static class CustomActionPopulator
                     break;
 
                 case CustomActionType.ManagedCode:
-                    PopulateManagedCodeAction(database, action, safeName, config, log);
+                    if (!PopulateManagedCodeAction(database, action, safeName, config, log))
+                        continue;
                     break;
 
                 case CustomActionType.SetProperty:
@@ -90,13 +91,13 @@ public static class CustomActionPopulator
                     break;
             }
 
-            // The count rises even when the managed-code path logs an error and returns without
-            // writing rows. The skipped warning below therefore only counts validation failures.
+            // A managed-code action whose tools are missing or whose packaging fails wrote no rows
+            // and is not counted, so the skipped warning below includes it.
             populated++;
         }
 
         if (populated < actions.Count)
-            log?.Invoke($"  WARNING: {actions.Count - populated} custom action(s) skipped due to validation errors.");
+            log?.Invoke($"  WARNING: {actions.Count - populated} custom action(s) skipped due to validation or packaging errors.");
 
         log?.Invoke($"  {populated} custom action(s) configured.");
     }
@@ -144,10 +145,13 @@ public static class CustomActionPopulator
 
         // Step 2: Create a property-setting CA that computes the powershell command line
         var args = string.IsNullOrEmpty(action.Target) ? "" : " " + action.Target;
-        // The [#name] form is written with the Binary key, and the command line is stored in both
-        // rows.
+        // The [#name] form is written with the Binary key, and only the property holds the command
+        // line: the exe row's Target would be appended to it as arguments.
         var cmdLine = "powershell.exe -NoProfile -ExecutionPolicy Bypass -File [#" + scriptBinaryName + "]" + args;
-        var propType = TypeSetProperty | GetExecutionFlags(action) | GetContinueFlag(action);
+        // The setter runs immediately whatever the action's execution: a property set inside the
+        // install script is not published, and a deferred exe row reads its property when the
+        // script is written.
+        var propType = TypeSetProperty | GetContinueFlag(action);
         // The property name equals the wrapper action name, so the exe row's Source points at the
         // property this row sets. The setter must run first, and the sequence below gives it the
         // lower number.
@@ -155,19 +159,19 @@ public static class CustomActionPopulator
 
         // Step 3: Create the actual exe CA that reads that property
         var exeType = TypeExeFromProperty | GetExecutionFlags(action) | GetContinueFlag(action);
-        database.InsertRow("CustomAction", [safeName, exeType, wrapperActionName, cmdLine]);
+        database.InsertRow("CustomAction", [safeName, exeType, wrapperActionName, null]);
 
         // Step 4: Wrapper + main CA both sequenced, main CA in the following slot
         var seqNum = GetSequenceNumber(action);
         var condition = GetCondition(action);
-        // The condition and execution flags are the same on both rows, so the setter and the
-        // runner run or skip together.
+        // The condition is the same on both rows, so the setter and the runner run or skip
+        // together.
         database.InsertRow("InstallExecuteSequence", [wrapperActionName, condition, seqNum]);
         database.InsertRow("InstallExecuteSequence", [safeName, condition, seqNum + 1]);
 
-        // The two rows used seqNum and seqNum + 1, so two slots are reserved. The next
-        // timing-based action therefore lands after the main action rather than on top of it.
-        _sequenceOffset += 2;
+        // The two rows used seqNum and seqNum + 1, so two slots are reserved. The next action of
+        // the same timing therefore lands after the main action rather than on top of it.
+        _sequenceOffsets[action.Timing] = _sequenceOffsets.GetValueOrDefault(action.Timing) + 2;
 
         log?.Invoke($"  CustomAction: '{action.Name}' (PowerShell, {action.Execution}, seq {seqNum})");
     }
@@ -225,7 +229,7 @@ public static class CustomActionPopulator
         log?.Invoke($"  CustomAction: '{action.Name}' (DllFunction, {action.Execution}, seq {seq})");
     }
 
-    private static void PopulateManagedCodeAction(MsiDatabase database, CustomAction action, string safeName, BuildConfig? config, Action<string>? log)
+    private static bool PopulateManagedCodeAction(MsiDatabase database, CustomAction action, string safeName, BuildConfig? config, Action<string>? log)
     {
         // Find WiX tools (MakeSfxCA.exe + SfxCA.dll)
         var (makeSfxCa, sfxCaDll) = ManagedCaPackager.FindWixTools(config?.MakeSfxCaPath);
@@ -233,7 +237,7 @@ public static class CustomActionPopulator
         if (makeSfxCa == null || sfxCaDll == null)
         {
             log?.Invoke($"  ERROR: Skipping '{action.Name}' — WiX tools (MakeSfxCA.exe / SfxCA.dll) not found. Install WiX Toolset or set MakeSfxCaPath.");
-            return;
+            return false;
         }
 
         log?.Invoke($"    Using MakeSfxCA: {makeSfxCa}");
@@ -255,7 +259,7 @@ public static class CustomActionPopulator
         if (dtfPath == null)
         {
             log?.Invoke($"  ERROR: Failed to package managed DLL for '{action.Name}'. Skipping.");
-            return;
+            return false;
         }
 
         try
@@ -277,6 +281,7 @@ public static class CustomActionPopulator
             var seq = InsertSequenceEntry(database, action, safeName);
 
             log?.Invoke($"  CustomAction: '{action.Name}' (ManagedCode/DTF, {action.Execution}, seq {seq})");
+            return true;
         }
         finally
         {
@@ -295,8 +300,10 @@ public static class CustomActionPopulator
         if (propertyName.Length > 72)
             propertyName = propertyName[..72];
 
-        // SetProperty CA — sets the property to the actual command
-        var propType = TypeSetProperty | GetExecutionFlags(action) | GetContinueFlag(action);
+        // SetProperty CA — sets the property to the actual command. It runs immediately whatever
+        // the action's execution, since a deferred exe row reads its property when the script is
+        // written.
+        var propType = TypeSetProperty | GetContinueFlag(action);
         // Source holds the executable path, and the command line is built in the property from it.
         // Target, which holds the arguments, goes on the exe row below.
         database.InsertRow("CustomAction", [propertyName, propType, propertyName, action.Source]);
@@ -314,7 +321,7 @@ public static class CustomActionPopulator
 
         // Both rows took a slot, so the offset moves by two to keep the next action from reusing
         // seqNum + 1.
-        _sequenceOffset += 2; // reserved an extra slot
+        _sequenceOffsets[action.Timing] = _sequenceOffsets.GetValueOrDefault(action.Timing) + 2; // reserved an extra slot
 
         log?.Invoke($"  CustomAction: '{action.Name}' (ExeCommand, {action.Execution}, seq {seqNum})");
     }
@@ -487,12 +494,14 @@ public static class CustomActionPopulator
     private static int GetExecutionFlags(CustomAction action)
     {
         // Deferred, rollback and commit actions also get the no-impersonate flag, so they run in
-        // system context. Immediate execution adds no bits.
+        // system context. Rollback and commit actions run in the script too: without the in-script
+        // bit 0x400, 0x100 and 0x200 mean first-sequence and once-per-process. Immediate execution
+        // adds no bits.
         return action.Execution switch
         {
             CustomActionExecution.Deferred => FlagDeferred | FlagNoImpersonate,
-            CustomActionExecution.Rollback => FlagRollback | FlagNoImpersonate,
-            CustomActionExecution.Commit => FlagCommit | FlagNoImpersonate,
+            CustomActionExecution.Rollback => FlagDeferred | FlagRollback | FlagNoImpersonate,
+            CustomActionExecution.Commit => FlagDeferred | FlagCommit | FlagNoImpersonate,
             _ => 0
         };
     }
@@ -508,10 +517,10 @@ public static class CustomActionPopulator
     }
 
     /// <summary>
-    /// Running offset that accounts for multi-row actions that consume extra sequence numbers
-    /// (e.g., ExeCommand wrapper: Sequence + 1).
+    /// Running offsets, one per timing, that account for the sequence numbers already taken at
+    /// that timing, multi-row actions taking two (e.g., ExeCommand wrapper: Sequence + 1).
     /// </summary>
-    private static int _sequenceOffset;
+    private static readonly Dictionary<CustomActionTiming, int> _sequenceOffsets = new();
 
     private static readonly Dictionary<CustomActionTiming, int> TimingSequenceNumbers = new()
     {
@@ -537,10 +546,12 @@ public static class CustomActionPopulator
         // BeforeInstallFiles and AfterInstallFiles defaults.
         var defaultSeq = TimingSequenceNumbers.GetValueOrDefault(action.Timing, 4002);
 
-        // Timing-based numbers are shifted by every sequence slot already taken in this run. For
-        // example, two AfterInstallFiles actions get 4005 and 4006, and a two-row action before
-        // them pushes both up by 2. An explicit Sequence returns early and ignores the offset.
-        return defaultSeq + _sequenceOffset;
+        // Timing-based numbers are shifted by the sequence slots already taken at the same timing
+        // in this run, so actions at other timings do not push them toward the standard actions.
+        // For example, two AfterInstallFiles actions get 4005 and 4006, and a two-row
+        // AfterInstallFiles action before them pushes both up by 2. An explicit Sequence returns
+        // early and ignores the offset.
+        return defaultSeq + _sequenceOffsets.GetValueOrDefault(action.Timing);
     }
 
     /// <summary>
@@ -583,8 +594,8 @@ public static class CustomActionPopulator
         database.InsertRow("InstallExecuteSequence", [safeName, condition, seqNum]);
 
         // The offset is raised even when Sequence was set explicitly, so one explicit action still
-        // shifts every later timing-based action by one.
-        _sequenceOffset++;
+        // shifts every later timing-based action of its Timing by one.
+        _sequenceOffsets[action.Timing] = _sequenceOffsets.GetValueOrDefault(action.Timing) + 1;
         return seqNum;
     }
 

@@ -538,11 +538,13 @@ public static class DialogTablePopulator
         Ctrl(db, "BrowseDlg", "OK", "PushButton", 240, 228, BtnW, BtnH, CtrlDefault, null, "OK", "Cancel");
         Ctrl(db, "BrowseDlg", "Cancel", "PushButton", 304, 228, BtnW, BtnH, CtrlDefault, null, "Cancel", "Description");
 
-        // The target path is applied before EndDialog Return closes the browser. Cancel only
-        // returns, so a folder picked and then cancelled is not committed.
+        // The target path is applied before EndDialog Return closes the browser. The indirect
+        // controls change INSTALLDIR as a folder is picked, so Cancel resets the properties to
+        // their values when the browser opened before it returns.
         Event(db, "BrowseDlg", "OK", "SetTargetPath", "INSTALLDIR", "1", 1);
         Event(db, "BrowseDlg", "OK", "EndDialog", "Return", "1", 2);
-        Event(db, "BrowseDlg", "Cancel", "EndDialog", "Return", "1", 1);
+        Event(db, "BrowseDlg", "Cancel", "Reset", "0", "1", 1);
+        Event(db, "BrowseDlg", "Cancel", "EndDialog", "Return", "1", 2);
     }
 
     private static void AddVerifyReadyDialog(MsiDatabase db, bool hasBanner = false)
@@ -654,9 +656,9 @@ public static class DialogTablePopulator
             CtrlDefault, null, "Cancel", "ActionData");
 
         // Cancel first spawns the confirmation dialog and then, at Ordering 2, ends this dialog
-        // with Exit.
+        // with Exit only if the user answered Yes there.
         Event(db, "ProgressDlg", "Cancel", "SpawnDialog", "CancelDlg", "1", 1);
-        Event(db, "ProgressDlg", "Cancel", "EndDialog", "Exit", "1", 2);
+        Event(db, "ProgressDlg", "Cancel", "EndDialog", "Exit", "CancelConfirmed", 2);
 
         // These subscriptions connect installer progress messages to the controls. SetProgress
         // drives the bar, and ActionText and ActionData fill the two text lines, which is where
@@ -965,9 +967,10 @@ public static class DialogTablePopulator
         Ctrl(db, "CancelDlg", "Yes", "PushButton", 72, 55, BtnW, BtnH, CtrlDefault, null, "&Yes", "No");
         Ctrl(db, "CancelDlg", "No", "PushButton", 132, 55, BtnW, BtnH, CtrlDefault, null, "&No", "Text");
 
-        // Yes ends with Exit, which cancels the whole run. No returns to the dialog that spawned
-        // this one.
-        Event(db, "CancelDlg", "Yes", "EndDialog", "Exit", "1", 1);
+        // Yes records the answer in CancelConfirmed and ends with Exit, which cancels the whole
+        // run. No returns to the dialog that spawned this one.
+        Event(db, "CancelDlg", "Yes", "[CancelConfirmed]", "1", "1", 1);
+        Event(db, "CancelDlg", "Yes", "EndDialog", "Exit", "1", 2);
         Event(db, "CancelDlg", "No", "EndDialog", "Return", "1", 1);
     }
 

@@ -64,6 +64,8 @@ public static class FileAssociationPopulator
         if (associations == null || associations.Count == 0) return;
 
         var populated = 0;
+        // Associations may share a ProgId; its row is written once.
+        var progIds = new HashSet<string>();
 
         foreach (var assoc in associations)
         {
@@ -125,13 +127,14 @@ public static class FileAssociationPopulator
             }
 
             // Create ProgId row
-            database.InsertRow("ProgId",
-                assoc.ProgId, // ProgId
-                null,         // ProgId_Parent
-                null,         // Class_
-                string.IsNullOrWhiteSpace(assoc.Description) ? null : assoc.Description, // Description
-                iconKey,      // Icon_
-                iconIndexValue ?? (object?)null);   // IconIndex
+            if (progIds.Add(assoc.ProgId))
+                database.InsertRow("ProgId",
+                    assoc.ProgId, // ProgId
+                    null,         // ProgId_Parent
+                    null,         // Class_
+                    string.IsNullOrWhiteSpace(assoc.Description) ? null : assoc.Description, // Description
+                    iconKey,      // Icon_
+                    iconIndexValue ?? (object?)null);   // IconIndex
 
             // Create Extension row
             var mime = string.IsNullOrWhiteSpace(assoc.ContentType) ? null : assoc.ContentType;

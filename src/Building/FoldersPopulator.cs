@@ -72,10 +72,11 @@ public static class FoldersPopulator
 
         var populated = 0;
 
-        // Seed created set with directories already in the MSI (avoids duplicates with app files)
+        // Seed created set with directories already in the MSI (avoids duplicates with app files).
+        // Directory keys are case-sensitive, so IDs that differ only in case are both written.
         var createdDirIds = existingDirectoryIds != null
-            ? new HashSet<string>(existingDirectoryIds, StringComparer.OrdinalIgnoreCase)
-            : new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            ? new HashSet<string>(existingDirectoryIds, StringComparer.Ordinal)
+            : new HashSet<string>(StringComparer.Ordinal);
 
         foreach (var entry in folders)
         {
@@ -207,9 +208,9 @@ public static class FoldersPopulator
         for (var i = 0; i < segments.Length; i++)
         {
             var segment = segments[i];
-            var safeSegment = SanitizeName(segment);
-            // The ID uses only the last segment, not the full path. So "x\logs" and "y\logs" under
-            // the same entry name produce the same ID, and only the first is created.
+            // The ID uses the path down to this segment, so "x\logs" and "y\logs", or "logs" and
+            // "logs\archive\logs", under the same entry name get IDs of their own.
+            var safeSegment = SanitizeName(string.Join("_", segments[..(i + 1)]));
             var dirId = Truncate("FD_" + safeName + "_" + safeSegment, 72);
 
             // Skip if already created (e.g., a previous folder entry used the same prefix)

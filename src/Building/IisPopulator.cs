@@ -40,6 +40,10 @@ public static class IisPopulator
     /// the install.
     /// </summary>
     private const int FlagContinueOnError = 0x40;
+    /// <summary>
+    /// 0x2000 keeps the installer from writing the action's Target to its log.
+    /// </summary>
+    private const int FlagHideTarget = 0x2000;
 
     // Standard InstallExecuteSequence anchors
     private const int InstallInitialize = 1501;
@@ -54,8 +58,9 @@ public static class IisPopulator
     // Uninstall deferred CAs run before RemoveFiles (3500) — sequences ~3470+.
     private const int UninstallBaseSeq = 3470;
 
-    // Install-time CAs must not run during a full uninstall.
-    private const string InstallCondition = "NOT REMOVE=\"ALL\"";
+    // Install-time CAs run on the first install only: not during a full uninstall, and not on a
+    // repair or modify, where the IIS objects they add already exist.
+    private const string InstallCondition = "NOT Installed";
 
     /// <summary>
     /// Adds IIS website management custom actions for the given sites.
@@ -83,6 +88,10 @@ public static class IisPopulator
         int deferredSeq = InstallBaseSeq;
         int uninstallSeq = UninstallBaseSeq;
         int siteCount = 0;
+        // Sites that share a pool name share one pool: the first creates it and removes it.
+        var createdPools = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        // Properties that carry a pool password, kept out of the installer's log.
+        var hiddenProperties = new List<string>();
 
         foreach (var site in sites)
         {
@@ -96,13 +105,17 @@ public static class IisPopulator
             // ── Install sequence ──
 
             // 1. Create application pool
-            var createPoolArgs = BuildCreatePoolArgs(site);
-            // Pool creation comes first because the site and apps created later refer to the pool
-            // by name.
-            EmitCaPair(database, $"IIS_{safeName}_CreatePool",
-                createPoolArgs, ref immediateSeq, ref deferredSeq,
-                condition: InstallCondition, continueOnError: false);
-            log?.Invoke($"    CA: Create app pool '{site.AppPoolName}'");
+            var createsPool = createdPools.Add(site.AppPoolName);
+            if (createsPool)
+            {
+                var createPoolArgs = BuildCreatePoolArgs(site);
+                // Pool creation comes first because the site and apps created later refer to the
+                // pool by name.
+                EmitCaPair(database, $"IIS_{safeName}_CreatePool",
+                    createPoolArgs, ref immediateSeq, ref deferredSeq,
+                    condition: InstallCondition, continueOnError: false);
+                log?.Invoke($"    CA: Create app pool '{site.AppPoolName}'");
+            }
 
             // 2. Configure app pool identity (only when non-default)
             if (site.Identity != IisAppPoolIdentity.ApplicationPoolIdentity)
@@ -110,7 +123,7 @@ public static class IisPopulator
                 var identityArgs = BuildPoolIdentityArgs(site);
                 EmitCaPair(database, $"IIS_{safeName}_PoolIdent",
                     identityArgs, ref immediateSeq, ref deferredSeq,
-                    condition: InstallCondition, continueOnError: false);
+                    condition: InstallCondition, continueOnError: false, hiddenProperties);
                 log?.Invoke($"    CA: Set pool identity → {site.Identity}");
             }
 
@@ -132,7 +145,7 @@ public static class IisPopulator
             log?.Invoke($"    CA: Create site '{site.SiteName}' with {site.Bindings.Count} binding(s)");
 
             // 5. Bind website to app pool
-            var setPoolArgs = $"set site /site.name:\"{EscapeArg(site.SiteName)}\" /[path='/'].applicationPool:\"{EscapeArg(site.AppPoolName)}\"";
+            var setPoolArgs = $"set site /site.name:\"{EscapeArg(site.SiteName)}\" /[\\[]path='/'[\\]].applicationPool:\"{EscapeArg(site.AppPoolName)}\"";
             // The site is created first and then moved to the pool in a separate step; the pool
             // name is set on the root application "/".
             EmitCaPair(database, $"IIS_{safeName}_SetPool",
@@ -153,9 +166,9 @@ public static class IisPopulator
                     : app.AppPoolName;
 
                 var addAppArgs = BuildAddAppArgs(site.SiteName, app, appPool);
-                // Sanitizing the virtual path lets "api/v1" and "api_v1" produce the same action
-                // name, which would give duplicate CustomAction keys.
-                var addAppName = $"IIS_{safeName}_App_{SanitizeName(app.VirtualPath.TrimStart('/'))}";
+                // Sanitizing the virtual path lets "api/v1" and "api_v1" produce the same text, so
+                // the app's index goes into the action name to keep CustomAction keys apart.
+                var addAppName = $"IIS_{safeName}_App{i}_{SanitizeName(app.VirtualPath.TrimStart('/'))}";
                 EmitCaPair(database, addAppName,
                     addAppArgs, ref immediateSeq, ref deferredSeq,
                     condition: InstallCondition, continueOnError: false);
@@ -179,7 +192,7 @@ public static class IisPopulator
                     var deleteAppArgs = BuildAppcmdCommand($"delete app /app.name:\"{EscapeArg(site.SiteName + vpath)}\"");
                     // Uninstall steps continue on error, so one IIS object already gone does not
                     // stop the remaining cleanup.
-                    EmitCaPair(database, $"IIS_{safeName}_DelApp_{safeVPath}",
+                    EmitCaPair(database, $"IIS_{safeName}_DelApp{i}_{safeVPath}",
                         deleteAppArgs, ref immediateSeq, ref uninstallSeq,
                         removeCondition, continueOnError: true);
                 }
@@ -195,17 +208,23 @@ public static class IisPopulator
                     deleteSiteArgs, ref immediateSeq, ref uninstallSeq,
                     removeCondition, continueOnError: true);
 
-                // Delete application pool
-                var deletePoolArgs = BuildAppcmdCommand($"delete apppool \"{EscapeArg(site.AppPoolName)}\"");
-                EmitCaPair(database, $"IIS_{safeName}_DelPool",
-                    deletePoolArgs, ref immediateSeq, ref uninstallSeq,
-                    removeCondition, continueOnError: true);
+                // Delete application pool, from the site that created it
+                if (createsPool)
+                {
+                    var deletePoolArgs = BuildAppcmdCommand($"delete apppool \"{EscapeArg(site.AppPoolName)}\"");
+                    EmitCaPair(database, $"IIS_{safeName}_DelPool",
+                        deletePoolArgs, ref immediateSeq, ref uninstallSeq,
+                        removeCondition, continueOnError: true);
+                }
 
                 log?.Invoke("    CA: Uninstall cleanup (stop → delete site → delete pool)");
             }
 
             siteCount++;
         }
+
+        if (hiddenProperties.Count > 0)
+            database.InsertRow("Property", "MsiHiddenProperties", string.Join(";", hiddenProperties));
 
         if (log != null)
             log.Invoke($"  {siteCount} IIS website(s) configured.");
@@ -215,7 +234,9 @@ public static class IisPopulator
     /// Emits an immediate Set Property (type 51) CA and its matching deferred
     /// Exec CA (type 50) in InstallExecuteSequence.  Type 51 stores the
     /// composed full command into a public property that the deferred CA
-    /// reads via its <c>Source</c> column.
+    /// reads via its <c>Source</c> column. With <paramref name="hiddenProperties"/> both rows
+    /// hide their Target and the property is added to the list, so the command stays out of the
+    /// installer's log.
     /// </summary>
     private static void EmitCaPair(
         MsiDatabase database,
@@ -224,7 +245,8 @@ public static class IisPopulator
         ref int immediateSeq,
         ref int deferredSeq,
         string? condition,
-        bool continueOnError)
+        bool continueOnError,
+        List<string>? hiddenProperties = null)
     {
         // The base name is limited to 68 characters so the "_Set" suffix still fits within the
         // 72-character identifier limit.
@@ -233,12 +255,14 @@ public static class IisPopulator
         // ── Immediate Set Property CA (type 51) ──
         var setPropName = Truncate(safeName + "_Set", 72);
         int setPropFlags = TypeSetProperty;
+        int hideFlag = hiddenProperties != null ? FlagHideTarget : 0;
+        hiddenProperties?.Add(safeName);
 
         // The property that the setter writes and the deferred CA's own name are the same
         // identifier; the installer hands a deferred action the property with its name.
         database.InsertRow(
             "CustomAction",
-            setPropName, setPropFlags, safeName, fullCommand);
+            setPropName, setPropFlags | hideFlag, safeName, fullCommand);
 
         // The setter shares the deferred CA's condition, so the property is set only when the
         // command will run.
@@ -247,7 +271,7 @@ public static class IisPopulator
             setPropName, condition, immediateSeq++);
 
         // ── Deferred Exe-from-Property CA (type 50) ──
-        int flags = TypeExeFromProperty | FlagDeferred | FlagNoImpersonate;
+        int flags = TypeExeFromProperty | FlagDeferred | FlagNoImpersonate | hideFlag;
         if (continueOnError)
             flags |= FlagContinueOnError;
 
@@ -301,9 +325,10 @@ public static class IisPopulator
             if (!string.IsNullOrWhiteSpace(site.CustomAccountName))
                 sb.Append($" /processModel.userName:\"{EscapeArg(site.CustomAccountName)}\"");
             // The password is stored in plain text in the CustomAction table and in the property
-            // passed to the command.
+            // passed to the command, where the install reads it; the caller keeps both out of the
+            // installer's log.
             if (!string.IsNullOrWhiteSpace(site.CustomAccountPassword))
-                sb.Append($" /processModel.password:\"{EscapeArg(site.CustomAccountPassword)}\"");
+                sb.Append($" /processModel.password:\"{EscapeFormatted(EscapeArg(site.CustomAccountPassword))}\"");
         }
 
         return BuildAppcmdCommand(sb.ToString());
@@ -323,7 +348,9 @@ public static class IisPopulator
     {
         var bindings = FormatBindings(site.Bindings);
 
-        var args = $"add site /name:\"{EscapeArg(site.SiteName)}\" /bindings:\"{EscapeArg(bindings)}\" /physicalPath:\"{EscapeArg(site.PhysicalPath)}\"";
+        // Paths stay formatted text, so [INSTALLDIR] and the like name install folders; the
+        // brackets of an IPv6 binding address are kept as text.
+        var args = $"add site /name:\"{EscapeArg(site.SiteName)}\" /bindings:\"{EscapeFormatted(EscapeArg(bindings))}\" /physicalPath:\"{EscapeArg(site.PhysicalPath)}\"";
 
         return BuildAppcmdCommand(args);
     }
@@ -421,6 +448,12 @@ public static class IisPopulator
         // adds, for example "C:\site\" becomes "C:\site\\".
         return Regex.Replace(escaped, @"(\\+)$", "$1$1");
     }
+
+    /// <summary>
+    /// Writes square brackets as [\[] and [\]], so the formatted Target text keeps them as text
+    /// instead of reading a property reference.
+    /// </summary>
+    private static string EscapeFormatted(string value) => Regex.Replace(value, @"[\[\]]", @"[\$0]");
 
     private static string SanitizeName(string name)
     {

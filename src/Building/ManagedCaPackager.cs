@@ -143,10 +143,11 @@ public static class ManagedCaPackager
                 return null;
             }
 
-            // Both pipes are read to the end before waiting; if the child fills one pipe while the
-            // parent waits, neither can proceed.
+            // Both pipes are read to the end before waiting, the error stream alongside the output;
+            // if the child fills one pipe while the parent waits on the other, neither can proceed.
+            var stderrRead = proc.StandardError.ReadToEndAsync();
             string stdout = proc.StandardOutput.ReadToEnd();
-            string stderr = proc.StandardError.ReadToEnd();
+            string stderr = stderrRead.Result;
             // After ReadToEnd returns, the process has closed its output, so the 60-second limit
             // rarely applies; a timeout is not reported as an error by itself.
             proc.WaitForExit(60000);

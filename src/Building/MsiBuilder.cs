@@ -295,6 +295,11 @@ namespace InstallerStudio.Core.Building
                         overrideCount++;
                     }
 
+                    // Each call advances the short-name counter for this file's base name, so the
+                    // same file must not be named twice: the File row and a RemoveFile row share
+                    // this name.
+                    var msiFileName = GenerateMsiFileName(file.FileName);
+
                     // NeverOverwrite: set Attribute bit 128 on the Component row
                     if (neverOverwriteSet.Contains(file.RelativePath))
                         component.Attributes |= 128;
@@ -316,15 +321,12 @@ namespace InstallerStudio.Core.Building
                             || (componentMap.TryGetValue(file.RelativePath, out var ov2) && ov2.Permanent);
                         if (!isPermanent)
                         {
-                            removeFileRows.Add((file.FileId, component.Id, file.FileName, dirId));
+                            removeFileRows.Add((file.FileId, component.Id, msiFileName, dirId));
                         }
                     }
 
                     components.Add(component);
 
-                    // Each call advances the short-name counter for this file's base name, so the
-                    // same file must not be named twice.
-                    var msiFileName = GenerateMsiFileName(file.FileName);
                     _database.InsertRow("Component",
                         component.Id, component.Guid, component.DirectoryId,
                         component.Attributes, component.Condition, component.KeyPath);
@@ -351,19 +353,18 @@ namespace InstallerStudio.Core.Building
                 {
                     // These rows are inserted only after the loop, once every component row
                     // exists. InstallMode 2 removes the file when the product is removed.
+                    int rfCount = 0;
                     foreach (var (fileId, componentId, fileName, dirId) in removeFileRows)
                     {
                         // The "RNO_" prefix keeps these keys apart from the "RM_" Start Menu
-                        // folder rows. Cutting the key back to 72 characters can make two long
-                        // file keys collide.
+                        // folder rows. A key longer than 72 characters keeps its head and ends
+                        // with "_" plus the row's number, as long file keys do, so it stays unique.
                         string rfKey = "RNO_" + fileId;
-                        if (rfKey.Length > 72) rfKey = rfKey.Substring(0, 72);
-                        // This calls GenerateMsiFileName a second time for the same file, which
-                        // advances its counter again. The short name written here can therefore
-                        // differ from the one in the File row.
-                        string msiFileName = GenerateMsiFileName(fileName);
+                        rfCount++;
+                        if (rfKey.Length > 72) rfKey = rfKey[..(72 - 1 - rfCount.ToString().Length)] + "_" + rfCount;
+                        // The short name is the one the File row was given.
                         // InstallMode = 2 (msidbRemoveFileInstallModeOnRemove)
-                        _database.InsertRow("RemoveFile", rfKey, componentId, msiFileName, dirId, 2);
+                        _database.InsertRow("RemoveFile", rfKey, componentId, fileName, dirId, 2);
                     }
                     Log($"  Added {removeFileRows.Count} RemoveFile entry(ies) for NeverOverwrite files.");
                 }
@@ -690,11 +691,12 @@ namespace InstallerStudio.Core.Building
                 Log($"  DEBUG: sc.Name='{sc.Name}', sc.IconPath='{sc.IconPath}', exists={(!string.IsNullOrEmpty(sc.IconPath) && System.IO.File.Exists(sc.IconPath))}");
 
                 // Resolve target executable
-                FileEntry? targetFile = mainExe;
-                // The main executable always wins. sc.Target is used only when no main executable
-                // was found, so every shortcut points at the same file whenever mainExe is set.
-                if (targetFile == null && !string.IsNullOrEmpty(sc.Target))
+                FileEntry? targetFile = null;
+                // The shortcut's own target wins. The main executable is used when sc.Target is
+                // empty or names no packaged file.
+                if (!string.IsNullOrEmpty(sc.Target))
                     _filesByRelativePath.TryGetValue(sc.Target, out targetFile);
+                targetFile ??= mainExe;
 
                 // A target that is not an ".exe" skips this shortcut only. The build carries on.
                 if (targetFile != null && !targetFile.FileName.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
@@ -894,9 +896,8 @@ namespace InstallerStudio.Core.Building
             sb.Append(entry.Root.ToString());
             sb.Append('_');
 
-            // The id is built from the root, key, name and counter and then cut to 72 characters.
-            // The counter keeps ids unique until it is cut off. Because the counter sits at the
-            // very end, it is the part lost when a long key is cut.
+            // The id is built from the root, key and name, cut so that "_" and the counter still fit
+            // in 72 characters, and ends with them. The counter keeps ids unique.
             string cleanKey = entry.SubKey.Replace('\\', '_').Replace('/', '_').Replace(' ', '_');
             sb.Append(cleanKey);
 
@@ -906,15 +907,14 @@ namespace InstallerStudio.Core.Building
                 sb.Append(entry.Name.Replace(' ', '_'));
             }
 
-            sb.Append('_');
-            sb.Append(counter);
+            string suffix = "_" + counter;
 
             string result = sb.ToString();
             result = FileNameCleanupRegex().Replace(result, "_");
-            if (result.Length > 72)
-                result = result[..72];
+            if (result.Length > 72 - suffix.Length)
+                result = result[..(72 - suffix.Length)];
 
-            return result;
+            return result + suffix;
         }
 
         private static int MapRegistryRoot(RegistryRoot root)

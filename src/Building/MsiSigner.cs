@@ -197,10 +197,11 @@ public class MsiSigner
                 return false;
             }
 
-            // Stdout is read to the end before stderr. A tool that fills the stderr pipe while
-            // stdout is still open could block here.
+            // Stderr is read alongside stdout, so a tool that fills the stderr pipe while stdout is
+            // still open does not block here.
+            var stderrRead = proc.StandardError.ReadToEndAsync();
             var stdout = proc.StandardOutput.ReadToEnd();
-            var stderr = proc.StandardError.ReadToEnd();
+            var stderr = stderrRead.Result;
             // ReadToEnd only returns once both streams close, so the 60-second cap rarely applies.
             // If it is reached, ExitCode throws and the exception becomes a logged failure.
             proc.WaitForExit(60000);

@@ -129,16 +129,18 @@ namespace InstallerStudio.Core.Components
         /// </summary>
         private static int MapRootToMsiConstant(RegistryRoot root)
         {
+            // These are the Registry table's Root values, not Win32 key handles. The table has no
+            // HKEY_CURRENT_CONFIG, so it is written as HKEY_LOCAL_MACHINE, as MsiBuilder does.
             // Unmapped roots fall back to the HKEY_LOCAL_MACHINE code, so a new enum member writes
             // to the machine hive until it is added here.
             return root switch
             {
-                RegistryRoot.HKCR => 0x00000000,           // HKEY_CLASSES_ROOT
-                RegistryRoot.HKCU => unchecked((int)0x80000001), // HKEY_CURRENT_USER
-                RegistryRoot.HKLM => unchecked((int)0x80000002), // HKEY_LOCAL_MACHINE
-                RegistryRoot.HKU => unchecked((int)0x80000003),  // HKEY_USERS
-                RegistryRoot.HKCC => unchecked((int)0x80000005), // HKEY_CURRENT_CONFIG
-                _ => unchecked((int)0x80000002) // Default to HKEY_LOCAL_MACHINE
+                RegistryRoot.HKCR => 0, // msidbRegistryRootClassesRoot
+                RegistryRoot.HKCU => 1, // msidbRegistryRootCurrentUser
+                RegistryRoot.HKLM => 2, // msidbRegistryRootLocalMachine
+                RegistryRoot.HKU => 3,  // msidbRegistryRootUsers
+                RegistryRoot.HKCC => 2, // HKEY_CURRENT_CONFIG, written as HKEY_LOCAL_MACHINE
+                _ => 2 // Default to HKEY_LOCAL_MACHINE
             };
         }
 
@@ -193,9 +195,12 @@ namespace InstallerStudio.Core.Components
             }
 
             var result = sb.ToString();
-            // Output is cut at 72 characters, so two long keys sharing a 72-character prefix get
-            // the same identifier and the second insert fails as a duplicate key.
-            return result.Length > 72 ? result.Substring(0, 72) : result;
+            // Output longer than 72 characters keeps its first 63 and ends with "_" and 8 hex digits
+            // of a hash of the whole, so two long keys sharing a prefix still get their own
+            // identifiers.
+            return result.Length > 72
+                ? result.Substring(0, 63) + "_" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(result)))[..8]
+                : result;
         }
     }
 }

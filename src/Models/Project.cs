@@ -38,7 +38,7 @@ public class Project
     /// Default install path uses bracketed property placeholders that are resolved when the package
     /// is built, not at save time.
     /// </summary>
-    public string InstallDirectory { get; set; } = @"[ProgramFiles64Folder]\Manufacturer]\ProductName]";
+    public string InstallDirectory { get; set; } = @"[ProgramFiles64Folder]\[Manufacturer]\[ProductName]";
     public Architecture Architecture { get; set; } = Architecture.x64;
     public bool RequireAdministrator { get; set; } = true;
     public string HelpLink { get; set; } = string.Empty;

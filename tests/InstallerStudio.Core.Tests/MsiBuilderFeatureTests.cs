@@ -25,6 +25,7 @@ public class MsiBuilderFeatureTests
             new() { Name = "SetP", Type = CustomActionType.SetProperty, Source = "MYPROP", Target = "[INSTALLDIR]" },
             new() { Name = "SetD", Type = CustomActionType.DirectorySet, Source = "INSTALLDIR", Target = @"C:\X" },
             new() { Name = "Bad", Type = CustomActionType.DllFunction, Source = exe },
+            new() { Name = "Early", Type = CustomActionType.SetProperty, Source = "EARLY", Target = "1", Timing = CustomActionTiming.BeforeInstallFiles },
         ];
 
         var log = new MsiBuilder().Log(config);
@@ -33,16 +34,19 @@ public class MsiBuilderFeatureTests
         var types = Tools.Rows(msi, "CustomAction").ToDictionary(r => r[0], r => r[1]);
         Assert.Equal(new Dictionary<string, string>
         {
-            ["Ps_Cmd"] = "3123", ["Ps"] = "3122", ["Vb"] = "6", ["Js"] = "5", ["Exe"] = "2626",
-            ["Cmd_Cmd"] = "2355", ["Cmd"] = "2354", ["Dll"] = "1", ["SetP"] = "51", ["SetD"] = "35",
+            ["Ps_Cmd"] = "51", ["Ps"] = "3122", ["Vb"] = "6", ["Js"] = "5", ["Exe"] = "3650",
+            ["Cmd_Cmd"] = "51", ["Cmd"] = "3378", ["Dll"] = "1", ["SetP"] = "51", ["SetD"] = "35", ["Early"] = "51",
         }, types);
+        // Only the setter holds PowerShell's command line; the exe row would append its Target.
+        Assert.Equal(["Ps", "3122", "Ps_Cmd", ""], Tools.Row(msi, "CustomAction", "Ps"));
+        // Each timing counts its own slots, so ten earlier actions do not push Early onto InstallFiles.
         var sequence = Tools.Rows(msi, "InstallExecuteSequence").ToDictionary(r => r[0], r => r[1] + "|" + r[2]);
-        Assert.Equal(["|4005", "|4006", "|6592", "(A OR B) AND REMOVE=\"ALL\"|3493", "|4500"],
-            new[] { "Ps_Cmd", "Ps", "Vb", "Js", "Dll" }.Select(a => sequence[a]));
+        Assert.Equal(["|4005", "|4006", "|6590", "(A OR B) AND REMOVE=\"ALL\"|3490", "|4500", "|3990"],
+            new[] { "Ps_Cmd", "Ps", "Vb", "Js", "Dll", "Early" }.Select(a => sequence[a]));
         Assert.Equal("MZ app", Tools.Run("msiinfo", "extract", msi, "Binary.CA_Exe"));
         Assert.Equal("MsgBox 1", Tools.Run("msiinfo", "extract", msi, "Binary.CA_Vb"));
-        Assert.Contains("  CustomAction: 'Vb' (VBScript, Immediate, seq 6592)", log);
-        Assert.Contains("  WARNING: 1 custom action(s) skipped due to validation errors.", log);
+        Assert.Contains("  CustomAction: 'Vb' (VBScript, Immediate, seq 6590)", log);
+        Assert.Contains("  WARNING: 1 custom action(s) skipped due to validation or packaging errors.", log);
     }
 
     [Fact]
@@ -73,6 +77,7 @@ public class MsiBuilderFeatureTests
             new() { Name = "Test Doc", Extension = ".tdoc", ProgId = "Test.Doc", ExecutablePath = "App.exe", ContentType = "application/x-tdoc", IconPath = dir.File("doc.ico"), IconIndex = 1,
                     Verbs = [new() { Verb = "open", Command = "&Open", Arguments = "\"%1\"" }, new() { Verb = "" }, new() { Verb = "print", Command = "&Print" }] },
             new() { Extension = "plain", ProgId = "Test.Plain", ExecutablePath = "App.exe" },
+            new() { Extension = "tdoc2", ProgId = "Test.Doc", ExecutablePath = "App.exe" },
         ];
 
         new MsiBuilder().Log(config);
@@ -80,8 +85,11 @@ public class MsiBuilderFeatureTests
         var msi = config.OutputMsiPath;
         Assert.Equal(["Test.Doc", "", "", "", "FA_Test_Doc.ico", "1"], Tools.Row(msi, "ProgId", "Test.Doc"));
         Assert.Equal(["tdoc", "App.exe", "Test.Doc", "application/x-tdoc", "Complete"], Tools.Row(msi, "Extension", "tdoc"));
+        // A ProgId shared by two extensions is written once.
+        Assert.Equal(2, Tools.Rows(msi, "ProgId").Count);
+        Assert.Equal("Test.Doc", Tools.Row(msi, "Extension", "tdoc2")[2]);
         Assert.Equal(["application/x-tdoc", "tdoc", ""], Tools.Rows(msi, "MIME").Single());
-        Assert.Equal(["tdoc open 1 &Open \"%1\"", "tdoc print 2 &Print ", "plain open 1 &Open \"%1\""],
+        Assert.Equal(["tdoc open 1 &Open \"%1\"", "tdoc print 2 &Print ", "plain open 1 &Open \"%1\"", "tdoc2 open 1 &Open \"%1\""],
             Tools.Rows(msi, "Verb").Select(r => string.Join(" ", r)));
     }
 
@@ -92,22 +100,33 @@ public class MsiBuilderFeatureTests
         var config = dir.Config();
         config.IisSites =
         [
-            new() { Name = "Web", SiteName = "Test Site", AppPoolName = "TestPool", PhysicalPath = "[INSTALLDIR]web", Identity = IisAppPoolIdentity.Custom, CustomAccountName = "svc", CustomAccountPassword = "pw",
-                    Bindings = [new() { Port = 8080, HostName = "test.local" }, new() { Protocol = "https", IpAddress = "", Port = 443 }],
+            new() { Name = "Web", SiteName = "Test Site", AppPoolName = "TestPool", PhysicalPath = "[INSTALLDIR]web", Identity = IisAppPoolIdentity.Custom, CustomAccountName = "svc", CustomAccountPassword = "p[w]",
+                    Bindings = [new() { Port = 8080, HostName = "test.local" }, new() { Protocol = "https", IpAddress = "", Port = 443 }, new() { IpAddress = "[::1]", Port = 81 }],
                     WebApplications = [new() { VirtualPath = "api", PhysicalPath = "[INSTALLDIR]api" }] },
             new() { Name = "NoBindings", SiteName = "S", AppPoolName = "P" },
+            new() { Name = "Other", SiteName = "Other Site", AppPoolName = "testpool", Bindings = [new() { Port = 8081 }] },
         ];
 
         var log = new MsiBuilder().Log(config);
 
         var actions = Tools.Rows(config.OutputMsiPath, "CustomAction").ToDictionary(r => r[0], r => r[3]);
         const string appcmd = @"[SystemFolder]inetsrv\appcmd.exe ";
-        Assert.Equal(appcmd + "set apppool /apppool.name:\"TestPool\" /processModel.identityType:\"SpecificUser\" /processModel.userName:\"svc\" /processModel.password:\"pw\"", actions["IIS_Web_PoolIdent_Set"]);
-        Assert.Equal(appcmd + "add site /name:\"Test Site\" /bindings:\"http/*:8080:test.local,https/:443:\" /physicalPath:\"[INSTALLDIR]web\"", actions["IIS_Web_CreateSite_Set"]);
-        Assert.Equal(appcmd + "add app /site.name:\"Test Site\" /path:\"/api\" /physicalPath:\"[INSTALLDIR]api\" /applicationPool:\"TestPool\"", actions["IIS_Web_App_api_Set"]);
+        // Brackets that are not a property reference are escaped in the formatted text; the
+        // password's pair is hidden from the installer's log.
+        Assert.Equal(appcmd + "set apppool /apppool.name:\"TestPool\" /processModel.identityType:\"SpecificUser\" /processModel.userName:\"svc\" /processModel.password:\"p[\\[]w[\\]]\"", actions["IIS_Web_PoolIdent_Set"]);
+        Assert.Equal(["8243", "11314"], new[] { "IIS_Web_PoolIdent_Set", "IIS_Web_PoolIdent" }.Select(a => Tools.Row(config.OutputMsiPath, "CustomAction", a)[1]));
+        Assert.Equal("IIS_Web_PoolIdent", Tools.Row(config.OutputMsiPath, "Property", "MsiHiddenProperties")[1]);
+        Assert.Equal(appcmd + "add site /name:\"Test Site\" /bindings:\"http/*:8080:test.local,https/:443:,http/[\\[]::1[\\]]:81:\" /physicalPath:\"[INSTALLDIR]web\"", actions["IIS_Web_CreateSite_Set"]);
+        Assert.Equal(appcmd + "set site /site.name:\"Test Site\" /[\\[]path='/'[\\]].applicationPool:\"TestPool\"", actions["IIS_Web_SetPool_Set"]);
+        Assert.Equal(appcmd + "add app /site.name:\"Test Site\" /path:\"/api\" /physicalPath:\"[INSTALLDIR]api\" /applicationPool:\"TestPool\"", actions["IIS_Web_App0_api_Set"]);
         Assert.Equal(appcmd + "delete apppool \"TestPool\"", actions["IIS_Web_DelPool_Set"]);
         Assert.DoesNotContain("IIS_Web_PoolOpts_Set", actions.Keys);
+        // The second site shares the first one's pool, which is created and removed once.
+        Assert.DoesNotContain("IIS_Other_CreatePool", actions.Keys);
+        Assert.DoesNotContain("IIS_Other_DelPool", actions.Keys);
         Assert.Equal(["IIS_Web_CreatePool", "3122", "IIS_Web_CreatePool", ""], Tools.Row(config.OutputMsiPath, "CustomAction", "IIS_Web_CreatePool"));
+        // Adds run on the first install only, not again on a repair or modify.
+        Assert.Equal("NOT Installed", Tools.Row(config.OutputMsiPath, "InstallExecuteSequence", "IIS_Web_CreatePool")[1]);
         Assert.Equal(["REMOVE=\"ALL\"", "3473"], Tools.Row(config.OutputMsiPath, "InstallExecuteSequence", "IIS_Web_DelPool")[1..]);
         Assert.Contains("  WARNING: Skipping IIS entry 'NoBindings' — at least one binding is required.", log);
     }
@@ -128,6 +147,7 @@ public class MsiBuilderFeatureTests
             new() { Name = "Win", Root = WellKnownRoot.Windows, SubPath = "w" },
             new() { Name = "Sys", Root = WellKnownRoot.System, SubPath = "s" },
             new() { Name = "Custom", Root = WellKnownRoot.CustomPath, CustomPath = @"D:\Test", SubPath = "c" },
+            new() { Name = "Deep", Root = WellKnownRoot.CommonAppData, SubPath = @"logs\archive\logs" },
         ];
 
         new MsiBuilder().Log(config);
@@ -136,10 +156,13 @@ public class MsiBuilderFeatureTests
         var parents = Tools.Rows(msi, "Directory").ToDictionary(r => r[0], r => r[1]);
         Assert.Equal(["CommonAppDataFolder", "INSTALLDIR", "ProgramMenuFolder", "DesktopFolder", "TempFolder", "WindowsFolder", "SystemFolder", "CDIR_Custom"],
             new[] { "FD_Data_Test", "FD_Logs_logs", "FD_Menu", "FD_Desk_d", "FD_Tmp_t", "FD_Win_w", "FD_Sys_s", "FD_Custom_c" }.Select(d => parents[d]));
-        Assert.Equal("FD_Data_Test", parents["FD_Data_Data"]);
-        Assert.Equal(8, Tools.Rows(msi, "CreateFolder").Count);
-        Assert.Equal(["FD_Data_Data", "256"], Tools.Row(msi, "Component", "FD_Data_Comp")[2..4]);
-        Assert.Equal(["RF_Data", "FD_Data_Comp", "", "FD_Data_Data", "3"], Tools.Row(msi, "RemoveFile", "RF_Data"));
+        Assert.Equal("FD_Data_Test", parents["FD_Data_Test_Data"]);
+        // A segment name repeated deeper down is a folder of its own.
+        Assert.Equal(["FD_Deep_logs", "FD_Deep_logs_archive"], new[] { "FD_Deep_logs_archive", "FD_Deep_logs_archive_logs" }.Select(d => parents[d]));
+        Assert.Equal("FD_Deep_logs_archive_logs", Tools.Row(msi, "Component", "FD_Deep_Comp")[2]);
+        Assert.Equal(9, Tools.Rows(msi, "CreateFolder").Count);
+        Assert.Equal(["FD_Data_Test_Data", "256"], Tools.Row(msi, "Component", "FD_Data_Comp")[2..4]);
+        Assert.Equal(["RF_Data", "FD_Data_Comp", "", "FD_Data_Test_Data", "3"], Tools.Row(msi, "RemoveFile", "RF_Data"));
         Assert.Equal(["D:(A;OICI;FA;;;BU)", "D:(A;;FR;;;SY)"], Tools.Rows(msi, "MsiLockPermissionsEx").Select(r => r[3]));
         Assert.Equal(@"D:\Test", Tools.Row(msi, "Property", "CDIR_Custom")[1]);
     }
@@ -167,6 +190,10 @@ public class MsiBuilderFeatureTests
         Assert.Equal("No", Tools.Row(msi, "Property", "IAgree")[1]);
         Assert.Equal(["Body Font", "8"], Tools.Row(msi, "TextStyle", "DlgFont8")[1..3]);
         Assert.Contains(Tools.Rows(msi, "TextStyle"), r => r[1] == "Title Font");
+        // Cancel during progress ends the install only after Yes in the confirmation dialog.
+        var events = Tools.Rows(msi, "ControlEvent");
+        Assert.Equal("CancelConfirmed", events.Single(e => e[0] == "ProgressDlg" && e[2] == "EndDialog")[4]);
+        Assert.Contains(events, e => e[0] == "CancelDlg" && e[1] == "Yes" && e[2] == "[CancelConfirmed]");
     }
 
     [Fact]

@@ -78,16 +78,20 @@ public class MsiBuilderTests
             new() { Name = "App", Location = ShortcutLocation.StartMenu, StartMenuFolder = "Test Tools", IconPath = ownIcon },
             new() { Name = "App Desktop", Location = ShortcutLocation.Desktop },
             new() { Name = "App Startup", Location = ShortcutLocation.Startup, IconPath = Path.Combine("icons", "own.ico"), Arguments = "/min" },
+            new() { Name = "Tool", Location = ShortcutLocation.Desktop, Target = Path.Combine("bin", "tool.exe") },
         ];
+        dir.File("src/bin/tool.exe", "MZ tool");
 
         new MsiBuilder().Log(config);
 
         var msi = config.OutputMsiPath;
         Assert.Equal("ProductIcon.ico", Tools.Row(msi, "Property", "ARPPRODUCTICON")[1]);
         var shortcuts = Tools.Rows(msi, "Shortcut");
-        Assert.Equal(["SMF_Test_Tools", "DesktopFolder", "StartupFolder"], shortcuts.Select(s => s[1]));
-        Assert.Equal(["ShortcutIcon_1.ico", "ProductIcon.ico", "ShortcutIcon_3.ico"], shortcuts.Select(s => s[8]));
-        Assert.All(shortcuts, s => Assert.Equal(("App.exe", "Complete"), (s[3], s[4])));
+        Assert.Equal(["SMF_Test_Tools", "DesktopFolder", "StartupFolder", "DesktopFolder"], shortcuts.Select(s => s[1]));
+        Assert.Equal(["ShortcutIcon_1.ico", "ProductIcon.ico", "ShortcutIcon_3.ico", "ProductIcon.ico"], shortcuts.Select(s => s[8]));
+        // A shortcut with a Target of its own launches that file rather than the main executable.
+        Assert.Equal(["App.exe", "App.exe", "App.exe", "bin_tool.exe"], shortcuts.Select(s => s[3]));
+        Assert.All(shortcuts, s => Assert.Equal("Complete", s[4]));
         Assert.Equal("/min", shortcuts[2][5]);
         Assert.Equal(["ProgramMenuFolder", "TESTTO~1|Test Tools"], Tools.Row(msi, "Directory", "SMF_Test_Tools")[1..]);
         Assert.Equal(["ProductIcon.ico", "ShortcutIcon_1.ico", "ShortcutIcon_3.ico"], Tools.Rows(msi, "Icon").Select(r => r[0]).Order());
@@ -115,10 +119,18 @@ public class MsiBuilderTests
             Entry(RegistryRoot.HKCC, RegistryValueType.QWord, "99"),
             Entry(RegistryRoot.HKLM, RegistryValueType.Binary, "0A0B"),
         ];
+        // Ids cut to 72 characters keep their counter, so values under one long key stay apart.
+        var longKey = @"Software\" + new string('k', 80);
+        config.RegistryKeys.Add(new() { Root = RegistryRoot.HKLM, SubKey = longKey, Name = "First", Value = "1" });
+        config.RegistryKeys.Add(new() { Root = RegistryRoot.HKLM, SubKey = longKey, Name = "Second", Value = "2" });
 
         new MsiBuilder().Log(config);
 
         var rows = Tools.Rows(config.OutputMsiPath, "Registry");
+        var longRows = rows.Where(r => r[2] == longKey).ToList();
+        Assert.Equal(["First", "Second"], longRows.Select(r => r[3]).Order());
+        Assert.All(longRows, r => Assert.Equal(72, r[0].Length));
+        rows = rows.Except(longRows).ToList();
         Assert.Equal(["2 text", "1 #%%TEMP%", "0 [~]a[~]b", "3 #42", "2 #x99", "2 #x0A0B"], rows.Select(r => r[1] + " " + r[4]));
         Assert.All(rows, r => Assert.Equal(("Software\\Test", "App.exe"), (r[2], r[5])));
     }
@@ -129,7 +141,11 @@ public class MsiBuilderTests
         using var dir = new TempDir();
         var config = dir.Config();
         File.Copy(Path.Combine(RuntimeEnvironment.GetRuntimeDirectory(), "System.Runtime.dll"), Path.Combine(config.SourceFolder, "System.Runtime.dll"));
-        config.NeverOverwriteFiles = ["readme.txt"];
+        // Two long paths whose RemoveFile keys share their first 72 characters.
+        var longFolder = new string('f', 70);
+        dir.File(Path.Combine("src", longFolder, "settings1.ini"));
+        dir.File(Path.Combine("src", longFolder, "settings2.ini"));
+        config.NeverOverwriteFiles = ["readme.txt", Path.Combine(longFolder, "settings1.ini"), Path.Combine(longFolder, "settings2.ini")];
         config.PermanentFiles = [Path.Combine("bin", "lib.dll")];
         config.ComponentOverrides =
         [
@@ -145,7 +161,11 @@ public class MsiBuilderTests
         Assert.Equal("272", Tools.Row(msi, "Component", "bin_x_deep.txt")[3]);
         Assert.Equal(["256", "VersionNT64"], Tools.Row(msi, "Component", "System.Runtime.dll")[3..5]);
         Assert.Equal(["RNO_readme.txt", "readme.txt", "readme.txt", "INSTALLDIR", "2"], Tools.Row(msi, "RemoveFile", "RNO_readme.txt"));
-        Assert.Single(Tools.Rows(msi, "RemoveFile"));
+        // Each RemoveFile row names its file by the File row's short name, under a key of its own.
+        var removeFiles = Tools.Rows(msi, "RemoveFile");
+        Assert.Equal(3, removeFiles.Select(r => r[0]).Distinct().Count());
+        var fileNames = Tools.Rows(msi, "File").ToDictionary(r => r[1], r => r[2]);
+        Assert.All(removeFiles, r => Assert.Equal(fileNames[r[1]], r[2]));
         Assert.Equal(["System.Runtime.dll", "Complete", "", "", "0"], Tools.Row(msi, "MsiAssembly", "System.Runtime.dll"));
         Assert.Equal(["Culture neutral", "Name System.Runtime", "PublicKeyToken b03f5f7f11d50a3a", "Version 10.0.0.0"],
             Tools.Rows(msi, "MsiAssemblyName").Select(r => r[1] + " " + r[2]).Order());

@@ -93,6 +93,9 @@ public class NativeTests
                 [
                     new() { Root = RegistryRoot.HKCU, SubKey = @"Software\Co", Name = "", Value = "v", Type = RegistryValueType.String },
                     new() { Root = RegistryRoot.HKLM, SubKey = "Software/Co", Name = "Count", Value = "7", Type = RegistryValueType.DWord },
+                    // Values under one long key get identifiers of their own.
+                    new() { Root = RegistryRoot.HKU, SubKey = new string('k', 80), Name = "A", Value = "a" },
+                    new() { Root = RegistryRoot.HKU, SubKey = new string('k', 80), Name = "B", Value = "b" },
                 ],
             };
             new RegistryManager(handle).AddRegistryEntries(project, "Main");
@@ -100,8 +103,9 @@ public class NativeTests
             Assert.Equal(Msi.ERROR_SUCCESS, Msi.MsiDatabaseCommit(handle));
         }
 
-        Assert.Equal(["HKCU_Software_Co__default_", "-2147483647", @"Software\Co", "", "v", "Main", "1"], Tools.Row(msi, "Registry", "HKCU_Software_Co__default_"));
-        Assert.Equal(["HKLM_Software_Co_Count", "-2147483646", "Software/Co", "Count", "7", "Main", "4"], Tools.Row(msi, "Registry", "HKLM_Software_Co_Count"));
+        Assert.Equal(["HKCU_Software_Co__default_", "1", @"Software\Co", "", "v", "Main", "1"], Tools.Row(msi, "Registry", "HKCU_Software_Co__default_"));
+        Assert.Equal(["HKLM_Software_Co_Count", "2", "Software/Co", "Count", "7", "Main", "4"], Tools.Row(msi, "Registry", "HKLM_Software_Co_Count"));
+        Assert.Equal(["3 A", "3 B"], Tools.Rows(msi, "Registry").Where(r => r[0].StartsWith("HKU_")).Select(r => r[1] + " " + r[3]).Order());
         Assert.Throws<ArgumentNullException>(() => new RegistryManager(0));
     }
 

@@ -102,6 +102,18 @@ public class ToolStandInTests
         Assert.Contains("dllEntry=\"Company.Actions.Run\"", File.ReadAllText(Path.Combine(dir.Path, "cab", "CustomAction.config")));
         Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), "CA_Managed.dll")));
         Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), "CA_Managed.config")));
+
+        // A packaging tool that writes more to its error stream than a pipe holds, before it
+        // closes its output, is read to the end rather than left blocked.
+        var noisy = dir.File("noisy/MakeSfxCA", "#!/bin/sh\nhead -c 200000 /dev/zero | tr '\\0' e >&2\ncp \"$2\" \"$1\"\n");
+        File.SetUnixFileMode(noisy, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        dir.File("noisy/SfxCA.dll", "host");
+        config.MakeSfxCaPath = noisy;
+        config.CustomActions = [ManagedAction(Path.Combine(dir.Path, "Actions.dll"))];
+        var build = Task.Run(() => new MsiBuilder().Log(config));
+        Assert.True(build.Wait(TimeSpan.FromSeconds(60)), "the build hung on the packaging tool");
+        Assert.Contains(build.Result, l => l.StartsWith("    eeee"));
+        Assert.Equal("host", Tools.Run("msiinfo", "extract", msi, "Binary.CA_Managed"));
     }
 
     [Fact]
