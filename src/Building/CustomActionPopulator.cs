@@ -271,7 +271,7 @@ public static class CustomActionPopulator
 
             // The packaged file is embedded as a stream, and the finally block deletes the temp
             // copy whether or not the insert succeeds.
-            database.InsertRowWithStream("Binary", TypeDllInBinary, [binaryName, dtfPath]);
+            database.InsertRowWithStream("Binary", 1, [binaryName, dtfPath]);
 
             // Create DLL CA pointing to the embedded DTF
             var type = TypeDllInBinary | GetExecutionFlags(action) | GetContinueFlag(action);
@@ -465,7 +465,7 @@ public static class CustomActionPopulator
         // failing.
         if (File.Exists(source))
         {
-            database.InsertRowWithStream("Binary", TypeDllInBinary, [binaryName, source]);
+            database.InsertRowWithStream("Binary", 1, [binaryName, source]);
         }
         else
         {
@@ -475,7 +475,7 @@ public static class CustomActionPopulator
             {
                 File.WriteAllText(tempPath, source);
 
-                database.InsertRowWithStream("Binary", TypeDllInBinary, [binaryName, tempPath]);
+                database.InsertRowWithStream("Binary", 1, [binaryName, tempPath]);
             }
             finally
             {
