@@ -230,7 +230,7 @@ namespace InstallerStudio.Core.Building
                 var feature = FeatureManager.CreateCompleteFeature();
                 _database.InsertRow("Feature",
                     feature.Id, null, feature.Title, feature.Description,
-                    feature.Display, feature.Level, "INSTALLDIR", (int)feature.Attributes);
+                    feature.Display, feature.Level, "INSTALLDIR", feature.Attributes);
                 Log($"  Feature '{feature.Id}' created.");
 
                 Log($"Step {++step}/{total}: Processing files and components...");
@@ -304,18 +304,18 @@ namespace InstallerStudio.Core.Building
                     if (neverOverwriteSet.Contains(file.RelativePath))
                         component.Attributes |= 128;
 
-                    // KeepOnUninstall: set Attribute bit 16 on Component
+                    // KeepOnUninstall: set the Permanent bit on Component
                     if (permanentSet.Contains(file.RelativePath))
-                        component.Attributes |= 16;
+                        component.Attributes |= (int)ComponentAttributes.Permanent;
 
-                    // NeverOverwrite components also get bit 16.
+                    // NeverOverwrite components also get the Permanent bit.
                     // Permanent files do not get a per-file RemoveFile entry.
                     if ((component.Attributes & 128) != 0)
                     {
                         // A file is treated as permanent if it is listed in PermanentFiles or if
                         // its override sets Permanent. Only NeverOverwrite files outside both of
                         // those get a RemoveFile row.
-                        component.Attributes |= 16;
+                        component.Attributes |= (int)ComponentAttributes.Permanent;
                         // Only add RemoveFile for NeverOverwrite files, not Permanent ones.
                         bool isPermanent = permanentSet.Contains(file.RelativePath)
                             || (componentMap.TryGetValue(file.RelativePath, out var ov2) && ov2.Permanent);
@@ -510,14 +510,14 @@ namespace InstallerStudio.Core.Building
                 // Dialog population (after all tables are created and populated)
                 Log($"Step {++step}/{total}: Creating installer UI...");
                 bool hasRtf = !string.IsNullOrEmpty(config.LicenseRtfPath) && System.IO.File.Exists(config.LicenseRtfPath);
-                string? licenseRtfHex = null;
+                string? licenseRtfContent = null;
                 if (hasRtf)
                 {
                     using var rtfStream = new System.IO.FileStream(config.LicenseRtfPath!, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite);
                     using var reader = new System.IO.StreamReader(rtfStream);
                     // The whole RTF text is read as-is and handed on. FileShare.ReadWrite lets the
                     // file be read even while another program has it open.
-                    licenseRtfHex = reader.ReadToEnd();
+                    licenseRtfContent = reader.ReadToEnd();
 
                     // Set IAgree property so the license agreement checkbox is not pre-checked (mandatory acceptance)
                     _database.InsertRow("Property", "IAgree", "No");
@@ -529,7 +529,7 @@ namespace InstallerStudio.Core.Building
                 string? customFontTitle = !string.IsNullOrWhiteSpace(config.InstallerFontTitle) ? config.InstallerFontTitle : null;
                 string? customFontBody = !string.IsNullOrWhiteSpace(config.InstallerFontBody) ? config.InstallerFontBody : null;
 
-                DialogTablePopulator.Populate(_database, config.ProductName, hasRtf, licenseRtfHex,
+                DialogTablePopulator.Populate(_database, config.ProductName, hasRtf, licenseRtfContent,
                     customErrorIconPath, customBannerPath, customDialogBmpPath,
                     config.FullPageBitmap,
                     customFontTitle, customFontBody,
@@ -774,14 +774,12 @@ namespace InstallerStudio.Core.Building
 
                 // The Target column is given the feature id, which makes this an advertised
                 // shortcut for that feature.
-                string? featureCondition = featureId;
-
                 _database.InsertRow("Shortcut",
                     shortcutId,
                     dirId,
                     shortcutName,
                     component.Id,
-                    featureCondition,
+                    featureId,
                     string.IsNullOrEmpty(sc.Arguments) ? null : sc.Arguments,
                     string.IsNullOrEmpty(sc.Description) ? null : sc.Description,
                     sc.Hotkey == 0 ? null : (object)sc.Hotkey,
