@@ -129,11 +129,11 @@ public static class FoldersPopulator
             var compId = Truncate("FD_" + safeName + "_Comp", 72);
             // The GUID is derived from Root, SubPath and Name, so it stays the same from one build
             // to the next.
-            var componentId = GenerateComponentGuid(entry);
+            var componentGuid = GenerateComponentGuid(entry);
             // The 64-bit attribute is set only for x64 packages. Otherwise the attributes are 0.
             var componentAttributes = isX64 ? (int)ComponentAttributes.Is64Bit : 0;
             // KeyPath and Condition are left null. The component is placed in the leaf directory.
-            database.InsertRow("Component", compId, componentId, leafDirId, componentAttributes, null, null);
+            database.InsertRow("Component", compId, componentGuid, leafDirId, componentAttributes, null, null);
             database.InsertRow("FeatureComponents", FeatureId, compId);
 
             // CreateFolder row - creates the physical folder on the target machine
