@@ -162,11 +162,7 @@ public class CabCompressor : IDisposable
             // The library builds the cabinet from szCabPath plus szCab, so this combined path is
             // where the file is expected to be.
             string cabPath = Path.Combine(outputDir, cabFileName);
-            if (File.Exists(cabPath))
-            {
-                var cabInfo = new FileInfo(cabPath);
-            }
-            else
+            if (!File.Exists(cabPath))
             {
                 throw new Exception("Cabinet not created!");
             }
@@ -362,9 +358,7 @@ public class CabCompressor : IDisposable
             // later read and close it through FileRead and FileClose.
             if (handle == new IntPtr(-1)) return -1;
 
-            // Track the handle for later close
-            int fd = (int)handle;
-            return fd;
+            return (int)handle;
         }
         catch
         {

@@ -204,12 +204,12 @@ public static class DialogTablePopulator
         // style must be renamed in every such text. The styles named Verdana use the title font,
         // which need not be Verdana.
         db.InsertRow("TextStyle", new object[] { "DlgFont8",       body,  8,  null, null });
-        db.InsertRow("TextStyle", new object[] { "DlgFontBold8",   body,  8,  null, (short)1 });
+        db.InsertRow("TextStyle", new object[] { "DlgFontBold8",   body,  8,  null, 1 });
         db.InsertRow("TextStyle", new object[] { "DlgFont10",      body,  10, null, null });
-        db.InsertRow("TextStyle", new object[] { "VerdanaBold13",  title, 13, null, (short)1 });
-        db.InsertRow("TextStyle", new object[] { "VerdanaBold10",  title, 10, null, (short)1 });
+        db.InsertRow("TextStyle", new object[] { "VerdanaBold13",  title, 13, null, 1 });
+        db.InsertRow("TextStyle", new object[] { "VerdanaBold10",  title, 10, null, 1 });
         // 16777215 is 0xFFFFFF, white, used for text drawn over the dialog bitmap.
-        db.InsertRow("TextStyle", new object[] { "WhiteBold13",    title, 13, 16777215, (short)1 });
+        db.InsertRow("TextStyle", new object[] { "WhiteBold13",    title, 13, 16777215, 1 });
         db.InsertRow("TextStyle", new object[] { "WhiteBody8",     body,  8,  16777215, null });
     }
 

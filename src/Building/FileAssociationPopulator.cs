@@ -134,7 +134,7 @@ public static class FileAssociationPopulator
                     null,         // Class_
                     string.IsNullOrWhiteSpace(assoc.Description) ? null : assoc.Description, // Description
                     iconKey,      // Icon_
-                    iconIndexValue ?? (object?)null);   // IconIndex
+                    iconIndexValue);   // IconIndex
 
             // Create Extension row
             var mime = string.IsNullOrWhiteSpace(assoc.ContentType) ? null : assoc.ContentType;

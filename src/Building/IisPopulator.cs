@@ -254,7 +254,6 @@ public static class IisPopulator
 
         // ── Immediate Set Property CA (type 51) ──
         var setPropName = Truncate(safeName + "_Set", 72);
-        int setPropFlags = TypeSetProperty;
         int hideFlag = hiddenProperties != null ? FlagHideTarget : 0;
         hiddenProperties?.Add(safeName);
 
@@ -262,7 +261,7 @@ public static class IisPopulator
         // identifier; the installer hands a deferred action the property with its name.
         database.InsertRow(
             "CustomAction",
-            setPropName, setPropFlags | hideFlag, safeName, fullCommand);
+            setPropName, TypeSetProperty | hideFlag, safeName, fullCommand);
 
         // The setter shares the deferred CA's condition, so the property is set only when the
         // command will run.

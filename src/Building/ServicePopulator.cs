@@ -194,7 +194,7 @@ public static class ServicePopulator
             // ServiceControl key — same sanitized name prefixed with SC_
             var controlKey = Truncate("SC_" + serviceKey, 72);
             // Wait field: 1 if a wait timeout is specified, otherwise 0
-            int? waitValue = service.WaitTimeout > 0 ? 1 : 0;
+            int waitValue = service.WaitTimeout > 0 ? 1 : 0;
 
             // INSERT ServiceControl
             database.InsertRow("ServiceControl", new object?[]
