@@ -4,10 +4,6 @@ using System;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
-using RegistryEntry = InstallerStudio.Core.Models.RegistryEntry;
-using Project = InstallerStudio.Core.Models.Project;
-using RegistryRoot = InstallerStudio.Core.Models.RegistryRoot;
-using RegistryValueType = InstallerStudio.Core.Models.RegistryValueType;
 
 namespace InstallerStudio.Core.Components
 {
@@ -42,14 +38,7 @@ namespace InstallerStudio.Core.Components
             // rows already inserted stay in the database.
             foreach (var registryEntry in project.RegistryKeys)
             {
-                try
-                {
-                    AddSingleRegistryEntry(registryEntry, registryComponentId);
-                }
-                catch (Exception)
-                {
-                    throw;
-                }
+                AddSingleRegistryEntry(registryEntry, registryComponentId);
             }
         }
 
@@ -69,7 +58,7 @@ namespace InstallerStudio.Core.Components
             try
             {
                 uint result = Msi.MsiDatabaseOpenView(_hDatabase, sql, out hView);
-                if (result != 0)
+                if (result != Msi.ERROR_SUCCESS)
                     throw new InvalidOperationException($"Failed to open view for Registry table insertion. MSI Error Code: {result}");
 
                 // The record has seven fields, matching the seven placeholders in the INSERT;
@@ -89,7 +78,7 @@ namespace InstallerStudio.Core.Components
                 // The insert fails if a row with the same Registry key already exists, and that
                 // error propagates out.
                 result = Msi.MsiViewModify(hView, (int)MsiViewModify.MSIMODIFY_INSERT, hRecord);
-                if (result != 0)
+                if (result != Msi.ERROR_SUCCESS)
                 {
                     throw new InvalidOperationException($"Failed to insert registry entry '{registryId}' into MSI database. MSI Error Code: {result}");
                 }

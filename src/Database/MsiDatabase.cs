@@ -46,7 +46,7 @@ namespace InstallerStudio.Core.Database
 
             // The handle stays zero if the open fails, so Commit and Dispose then skip it.
             uint result = Msi.MsiOpenDatabase(msiPath, Msi.MSIDBOPEN_CREATE, out _databaseHandle);
-            if (result != Native.Msi.ERROR_SUCCESS)
+            if (result != Msi.ERROR_SUCCESS)
             {
                 throw new Exception($"Failed to create database: {result}");
             }
@@ -124,7 +124,7 @@ namespace InstallerStudio.Core.Database
 
             // Open view
             uint result = Msi.MsiDatabaseOpenView(_databaseHandle, sql, out var viewHandle);
-            if (result != Native.Msi.ERROR_SUCCESS)
+            if (result != Msi.ERROR_SUCCESS)
                 throw new Exception($"Open View failed: {result} for {sql}");
 
             // The using blocks dispose the view and record wrappers even when a later step throws.
@@ -155,7 +155,7 @@ namespace InstallerStudio.Core.Database
                             // row is executed.
                             string streamName = val.ToString() ?? "";
                             result = Msi.MsiRecordSetStream(record, colIndex, streamName);
-                            if (result != Native.Msi.ERROR_SUCCESS)
+                            if (result != Msi.ERROR_SUCCESS)
                                 throw new Exception($"MsiRecordSetStream failed for field {colIndex}: {result} (path: {streamName})");
                         }
                         else
@@ -168,14 +168,14 @@ namespace InstallerStudio.Core.Database
                                 long l => Msi.MsiRecordSetInteger(record, colIndex, (int)l),
                                 _ => Msi.MsiRecordSetString(record, colIndex, val.ToString() ?? "")
                             };
-                            if (result != Native.Msi.ERROR_SUCCESS)
+                            if (result != Msi.ERROR_SUCCESS)
                                 throw new Exception($"Set Field {colIndex} failed: {result}");
                         }
                     }
 
                     // One execute inserts exactly one row built from the bound record.
                     result = Msi.MsiViewExecute(viewHandle, record);
-                    if (result != Native.Msi.ERROR_SUCCESS)
+                    if (result != Msi.ERROR_SUCCESS)
                         throw new Exception($"MsiViewExecute failed: {result} for {sql}");
                 }
             }
@@ -187,7 +187,7 @@ namespace InstallerStudio.Core.Database
         public void ExecuteQuery(string sql, params object[] parameters)
         {
             uint result = Msi.MsiDatabaseOpenView(_databaseHandle, sql, out var viewHandle);
-            if (result != Native.Msi.ERROR_SUCCESS)
+            if (result != Msi.ERROR_SUCCESS)
                 throw new Exception($"Open View failed: {result} for {sql}");
 
             using (new MsiHandle(viewHandle))
@@ -212,11 +212,11 @@ namespace InstallerStudio.Core.Database
                             long l => Msi.MsiRecordSetInteger(record, colIndex, (int)l),
                             _ => Msi.MsiRecordSetString(record, colIndex, val.ToString() ?? "")
                         };
-                        if (result != Native.Msi.ERROR_SUCCESS) throw new Exception($"Set Field {colIndex} failed: {result}");
+                        if (result != Msi.ERROR_SUCCESS) throw new Exception($"Set Field {colIndex} failed: {result}");
                     }
 
                     result = Msi.MsiViewExecute(viewHandle, record);
-                    if (result != Native.Msi.ERROR_SUCCESS)
+                    if (result != Msi.ERROR_SUCCESS)
                         throw new Exception($"MsiViewExecute failed: {result} for {sql}");
                 }
             }
@@ -363,7 +363,7 @@ namespace InstallerStudio.Core.Database
             {
                 // Open the summary info stream for writing with up to 20 property updates
                 uint result = Msi.MsiGetSummaryInformation(_databaseHandle, null, 20, out summaryHandle);
-                if (result != Native.Msi.ERROR_SUCCESS) 
+                if (result != Msi.ERROR_SUCCESS) 
                     throw new Exception($"Failed to get SummaryInfo handle: {result}");
 
                 string templatePlatform = isX64 ? "x64;1033" : "Intel;1033";
@@ -371,7 +371,7 @@ namespace InstallerStudio.Core.Database
                 SetSummaryProperty(summaryHandle, Msi.PID_TEMPLATE, templatePlatform);
                 
                 // Package Code GUID (PID_REVNUMBER) - Must be fresh each build
-                string packageCode = System.Guid.NewGuid().ToString("B").ToUpper();
+                string packageCode = Guid.NewGuid().ToString("B").ToUpper();
                 // A new GUID is made on every call, so each written package gets a different code.
                 // The "B" format plus ToUpper gives an upper-case braced form such as {0A1B...}.
                 SetSummaryProperty(summaryHandle, Msi.PID_REVNUMBER, packageCode);
@@ -393,7 +393,7 @@ namespace InstallerStudio.Core.Database
                 // The property changes are stored only when this persist succeeds, and they still
                 // need Commit to reach the file.
                 result = Msi.MsiSummaryInfoPersist(summaryHandle);
-                if (result != Native.Msi.ERROR_SUCCESS) throw new Exception("Failed to persist SummaryInfo");
+                if (result != Msi.ERROR_SUCCESS) throw new Exception("Failed to persist SummaryInfo");
             }
             finally
             {
@@ -415,7 +415,7 @@ namespace InstallerStudio.Core.Database
                 int i => Msi.MsiSummaryInfoSetProperty(hSummary, propertyId, Msi.VT_I4, i, IntPtr.Zero, null),
                 _ => throw new ArgumentException($"Unsupported type for SummaryInfo property {propertyId}")
             };
-            if (result != Native.Msi.ERROR_SUCCESS) throw new Exception($"Failed to set Summary Property {propertyId}: {result}");
+            if (result != Msi.ERROR_SUCCESS) throw new Exception($"Failed to set Summary Property {propertyId}: {result}");
         }
 
         /// <summary>
@@ -433,7 +433,7 @@ namespace InstallerStudio.Core.Database
             // _Streams is not tracked in _tableColumns, so it is written through its own view
             // rather than through InsertRow.
             uint result = Msi.MsiDatabaseOpenView(_databaseHandle, sql, out var viewHandle);
-            if (result != Native.Msi.ERROR_SUCCESS) throw new Exception($"Open View failed for _Streams insert: {result}");
+            if (result != Msi.ERROR_SUCCESS) throw new Exception($"Open View failed for _Streams insert: {result}");
 
             using (new MsiHandle(viewHandle))
             {
@@ -443,15 +443,15 @@ namespace InstallerStudio.Core.Database
                 using (new MsiHandle(record))
                 {
                     result = Msi.MsiRecordSetString(record, 1, streamName);
-                    if (result != Native.Msi.ERROR_SUCCESS) throw new Exception($"Failed to set stream name: {result}");
+                    if (result != Msi.ERROR_SUCCESS) throw new Exception($"Failed to set stream name: {result}");
 
                     // Set the stream from file path — the equivalent of a prepared INSERT parameter
                     result = Msi.MsiRecordSetStream(record, 2, filePath);
-                    if (result != Native.Msi.ERROR_SUCCESS) throw new Exception($"MsiRecordSetStream failed for '{streamName}': {result}");
+                    if (result != Msi.ERROR_SUCCESS) throw new Exception($"MsiRecordSetStream failed for '{streamName}': {result}");
 
                     // Execute with the stream bound
                     result = Msi.MsiViewExecute(viewHandle, record);
-                    if (result != Native.Msi.ERROR_SUCCESS)
+                    if (result != Msi.ERROR_SUCCESS)
                         throw new Exception($"Failed to embed stream '{streamName}': {result}");
                 }
             }
@@ -465,7 +465,7 @@ namespace InstallerStudio.Core.Database
             // Does nothing when no database was created.
             if (_databaseHandle == IntPtr.Zero) return;
             uint result = Msi.MsiDatabaseCommit(_databaseHandle);
-            if (result != Native.Msi.ERROR_SUCCESS)
+            if (result != Msi.ERROR_SUCCESS)
                 throw new Exception($"Database Commit failed: {result}");
         }
 
